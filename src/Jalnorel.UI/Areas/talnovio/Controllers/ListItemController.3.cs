@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+
+using Jalnorel.UI.Framework.Authorization;
+using Jalnorel.UI.Framework.Helpers;
+using Jalnorel.UI.Framework.Models;
+
+using MCMSServiceLibrary;
+
+using JALNOREL.talnovio;
+using JALNOREL.talnovio.Controllers;
+using JALNOREL.talnovio.Framework.Helpers;
+using JALNOREL.talnovio.Models.ViewModels;
+using JALNOREL.talnovio.Framework.Caching;
+using MCMS.Common.Models.ViewModels;
+using System.Net.Http;
+using Newtonsoft.Json;
+using Mcms.Sdk.Helpers;
+using Mcms.AuthenticationService.Common;
+using JALNOREL.talnovio.Caching;
+using MCMS.Common;
+using MCMS.Common.Models.DataModels;
+
+namespace Jalnorel.UI.Areas.talnovio.Controllers
+{
+    public partial class ListItemController : BaseController
+    {
+        [HttpGet]
+        public ActionResult New(int id, Guid? contentId, Guid siteLanguageId)
+        {
+            // store SiteLanguageId to ViewBag.SiteLanguageId
+            this.ViewBag.SiteLanguageId = siteLanguageId;
+            this.ViewBag.ContentId = contentId;
+
+            var returnModel = PopulateListItemInsertViewModel(id, true);
+
+            if (this.ViewBag.ContentId == null)
+                return this.View(returnModel);
+
+            dynamic lastListItemVersion = ServiceHelper<IListManagerService>.Use<object>(s => s.GetLastListItemVersionByListIdContentId(id, this.ViewBag.ContentId));
+            if (lastListItemVersion.Rows.Count <= 0) return this.View(returnModel);
+
+            returnModel.ListItemVersionId = int.Parse(lastListItemVersion.Rows[0]["Id"].ToString());
+            var list = ServiceHelper<IListManagerService>.Use<ListViewModel>(s => s.GetListById(id));
+            var columns = ServiceHelper<IListManagerService>.Use<List<ListColumnViewModel>>(s => s.GetListColumnsByListId(id));
+            var relations = ServiceHelper<IListManagerService>.Use<List<ListRelationViewModel>>(s => s.GetListRelationByListId(list.Id));
+            
+            columns = columns.Where(l => !l.IsMultiLanguage && !l.IsHidden).ToList();
+
+            foreach (ListColumnViewModel column in columns)
+            {
+                ListColumnViewModel column1 = column;
+                if (relations.Any(f => f.ListColumnId == column1.Id))
+                {
+                    returnModel.FieldValues.Add("Filter-" + column.Id, lastListItemVersion.Rows[0][column.FieldName].ToString());
+                }
+                else
+                {
+                    returnModel.FieldValues.Add("Field" + column.Id,
+                                                lastListItemVersion.Rows[0][column.FieldName].ToString());
+                }
+            }
+            return this.View(returnModel);
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Resources;
+using System.Web;
+using MCMS.Common;
+using MCMS.Common.Helper;
+
+namespace Jalnorel.UI.Areas.talnovio.Helpers
+{
+    public class UtilAdmin
+    {
+
+
+        public static string CurrentLanguage()
+        {
+            return CookieHelper.GetCookieValue(Settings.CultureKey) ?? "tr";
+
+        }
+
+    }
+}
