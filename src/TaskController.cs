@@ -1,12 +1,12 @@
 using System;
 using System.Linq;
 using System.Web.Mvc;
-using MCMS.Common;
-using MCMS.Common.Models;
+using JALNOREL.Common;
+using JALNOREL.Common.Models;
 using Jalnorel.UI.Framework.Authorization;
-using MCMS.Common.Models.ViewModels;
+using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.talnovio.Controllers;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 using Kendo.Mvc.Extensions;
 using Kendo.Mvc.UI;
 using Jalnorel.UI.Framework.Helper;

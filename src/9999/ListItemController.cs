@@ -4,10 +4,10 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
-using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Result;
+using JALNOREL.Common.Models.ViewModels;
+using JALNOREL.Common.Result;
 using JALNOREL.talnovio.Controllers;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {
@@ -44,7 +44,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             {
                 var getInsertResult = ServiceHelper<IListManagerService>.Use(s =>
                 {
-                    var account = HttpContext.Current.Session["Account"] as AccountViewModel;
+                    var account = System.Web.HttpContext.Current.Session["Account"] as AccountViewModel;
                     if (account == null)
                         return null;
 

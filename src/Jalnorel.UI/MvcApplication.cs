@@ -5,7 +5,6 @@ using Jalnorel.UI.Framework.View;
 using Jalnorel.UI.Framework.Web.Http;
 using Jalnorel.UI.Framework.Web.Mvc;
 using JALNOREL.Common.Runtime;
-using JALNOREL.Common.Helpers;
 using Jalnorel.UI.App_Start;
 using System.Web;
 using System.Web.Http;

@@ -8,14 +8,13 @@ using System.Text.RegularExpressions;
 using System.Transactions;
 using System.Web.Mvc;
 using Kendo.Mvc.UI;
-using MCMS.Common.Extension;
-using MCMS.Common.Globalization;
-using MCMS.Common.Models.ViewModels;
-using MCMSServiceLibrary;
-using MCMS.Common.Models.DbModels;
-using MCMS.Common.Result;
+using JALNOREL.Common.Extension;
+using JALNOREL.Common.Globalization;
+using JALNOREL.Common.Models.ViewModels;
+using JALNORELServiceLibrary;
+using JALNOREL.Common.Result;
 using JALNOREL.talnovio.Controllers;
-using MCMS.Common.Json;
+using JALNOREL.Common.Json;
 using Jalnorel.UI.Framework.Authorization;
 using Newtonsoft.Json;
 using Kendo.Mvc.Extensions;
@@ -453,7 +452,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     CacheDuraction = 0,
                     CreateDate = DateTime.Now,
-                    CreatedBy = Convert.ToInt32(UserId),
+                    CreatedBy = UserId,
                     DataSourceType = 0,
                     Key = Guid.NewGuid().ToString(),
                     Query = json,
@@ -533,7 +532,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     CacheDuraction = 0,
                     CreateDate = DateTime.Now,
-                    CreatedBy = Convert.ToInt32(UserId),
+                    CreatedBy = UserId,
                     DataSourceType = 0,
                     Key = Guid.NewGuid().ToString(),
                     Query = json,
@@ -598,7 +597,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     CacheDuraction = 0,
                     CreateDate = DateTime.Now,
-                    CreatedBy = Convert.ToInt32(UserId),
+                    CreatedBy = UserId,
                     DataSourceType = 0,
                     Key = Guid.NewGuid().ToString(),
                     Query = json,
@@ -673,7 +672,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     CacheDuraction = 0,
                     CreateDate = DateTime.Now,
-                    CreatedBy = Convert.ToInt32(UserId),
+                    CreatedBy = UserId,
                     DataSourceType = 0,
                     Key = Guid.NewGuid().ToString(),
                     Query = json,
@@ -734,7 +733,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     CacheDuraction = 0,
                     CreateDate = DateTime.Now,
-                    CreatedBy = Convert.ToInt32(UserId),
+                    CreatedBy = UserId,
                     DataSourceType = 0,
                     Key = Guid.NewGuid().ToString(),
                     Query = json,

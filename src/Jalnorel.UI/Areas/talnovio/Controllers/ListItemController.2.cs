@@ -1,15 +1,15 @@
 using Kendo.Mvc.UI;
-using MCMS.Common.Models.ViewModels;
+using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.talnovio.Controllers;
 using Mcms.Sdk;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Text;
-using JoinType = MCMS.Common.Models.ViewModels.JoinType;
+using JoinType = JALNOREL.Common.Models.ViewModels.JoinType;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {

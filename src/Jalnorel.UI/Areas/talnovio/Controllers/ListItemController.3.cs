@@ -5,24 +5,15 @@ using System.Web;
 using System.Web.Mvc;
 
 using Jalnorel.UI.Framework.Authorization;
-using Jalnorel.UI.Framework.Helpers;
-using Jalnorel.UI.Framework.Models;
 
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 
 using JALNOREL.talnovio;
 using JALNOREL.talnovio.Controllers;
-using JALNOREL.talnovio.Framework.Helpers;
-using JALNOREL.talnovio.Models.ViewModels;
-using JALNOREL.talnovio.Framework.Caching;
-using MCMS.Common.Models.ViewModels;
+using JALNOREL.Common.Models.ViewModels;
 using System.Net.Http;
 using Newtonsoft.Json;
-using Mcms.Sdk.Helpers;
-using Mcms.AuthenticationService.Common;
-using JALNOREL.talnovio.Caching;
-using MCMS.Common;
-using MCMS.Common.Models.DataModels;
+using JALNOREL.Common;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {

@@ -3,17 +3,16 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
     using Kendo.Mvc;
     using Kendo.Mvc.Extensions;
     using Kendo.Mvc.UI;
-    using MCMS.Common;
-    using MCMS.Common.Extension;
-    using MCMS.Common.Models.ViewModels;
-    using MCMS.Common.Result;
+    using JALNOREL.Common;
+    using JALNOREL.Common.Extension;
+    using JALNOREL.Common.Models.ViewModels;
+    using JALNOREL.Common.Result;
     using JALNOREL.talnovio.Controllers;
-    using MCMSServiceLibrary;
+    using JALNORELServiceLibrary;
     using Mcms.Sdk;
     using Jalnorel.UI.Framework.Authorization;
     using System;
     using System.Collections.Generic;
-    using System.ComponentModel;
     using System.Data;
     using System.Linq;
     using System.Text;
@@ -62,7 +61,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public ActionResult ForeignKey(ListItemFilterColumn listItemFilterColumn, bool displayAsterisk = true)
         {
             ViewBag.DisplayAsterisk = displayAsterisk;
-            var defaultLanguage = MCMS.Common.SettingContext.Current.DefaultLanguage;
+            var defaultLanguage = JALNOREL.Common.SettingContext.Current.DefaultLanguage;
             var viewModel = new ListItemFilterColumnForeignKeyValuesViewModel(listItemFilterColumn);
             var foreignKeyValues = ServiceHelper<IListManagerService>.Use(s => s.GetForeignKeyValuesByListName(listItemFilterColumn.ForeignKey.RelatedListTableName, defaultLanguage).OrderBy(a => a.Title));
             foreach (var item in foreignKeyValues)

@@ -5,17 +5,15 @@ using System.Globalization;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using MCMS.Common.Extension;
-using MCMS.Common.Helpers;
+using JALNOREL.Common.Extension;
 using Jalnorel.UI.Framework.Authorization;
 using Jalnorel.UI.Framework.Helper;
 using Jalnorel.UI.Framework.Services;
-using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Services;
+using JALNOREL.Common.Models.ViewModels;
 
 
 using JALNOREL.talnovio.Controllers;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 
 using Kendo.Mvc.UI;
 using Kendo.Mvc.Extensions;

@@ -7,14 +7,11 @@ using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using System.Web.Mvc;
-using MCMS.Common.Log;
-using MCMS.Common.Models.Enumeration;
-using MCMS.Common.Models.ViewModels;
+using JALNOREL.Common.Models.Enumeration;
+using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.talnovio.Controllers;
-using JALNOREL.talnovio.Models.Attributes;
-using JALNOREL.talnovio.Models.Models;
 using Jalnorel.UI.Framework.Authorization;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 
 #endregion
 

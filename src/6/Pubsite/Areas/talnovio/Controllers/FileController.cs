@@ -5,17 +5,15 @@ using System.Web;
 using System.IO;
 using System.Web.Mvc;
 using Newtonsoft.Json;
-using MCMS.Common.Configuration;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 using System.Collections;
 using System.Drawing;
 using Kendo.Mvc.UI;
-using MCMS.Common.Models.Entities;
-using MCMS.Common.Models.ViewModels;
+using JALNOREL.Common.Models.ViewModels;
 using Kendo.Mvc.Extensions;
 using Kendo.Mvc;
 using Jalnorel.UI.Framework.Authorization;
-using MCMS.Common.Globalization;
+using JALNOREL.Common.Globalization;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {

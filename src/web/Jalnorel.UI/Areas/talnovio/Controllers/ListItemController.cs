@@ -1,15 +1,15 @@
 using Kendo.Mvc.Extensions;
 using Kendo.Mvc.UI;
-using MCMS.Common.Models.Enumeration;
+using JALNOREL.Common.Models.Enumeration;
 using JALNOREL.talnovio.Controllers;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
-using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Result;
+using JALNOREL.Common.Models.ViewModels;
+using JALNOREL.Common.Result;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {
@@ -82,7 +82,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
         public ActionResult TakeOver(int id, Guid contentId)
         {
-            ServiceHelper<ITaskManagerService>.Use(s => s.TakeOver(id, contentId, UserId, MCMS.Common.Models.Enumeration.TaskType.ListItem));
+            ServiceHelper<ITaskManagerService>.Use(s => s.TakeOver(id, contentId, UserId, JALNOREL.Common.Models.Enumeration.TaskType.ListItem));
 
             return RedirectToAction("SiteLanguage", new RouteValueDictionary(){{"id",id},{"contentId",contentId},{"success","1"}});
         }

@@ -1,5 +1,5 @@
 using System.Web.Http;
-using MCMS.Common.Models.Enumeration;
+using JALNOREL.Common.Models.Enumeration;
 using Owin;
 using Mcms.AuthenticationService.Providers;
 using Microsoft.Owin;

@@ -1,11 +1,8 @@
 using Jalnorel.UI.Framework.Authorization;
 using Jalnorel.UI.Framework.Services;
-using MCMS.Common.Helpers;
-using MCMS.Common.Models.ViewModels;
-using MCMS.Common.Modules;
-using MCMS.Common.Services;
+using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.talnovio.Controllers;
-using MCMSServiceLibrary;
+using JALNORELServiceLibrary;
 using System;
 using System.Web;
 using System.Web.Mvc;

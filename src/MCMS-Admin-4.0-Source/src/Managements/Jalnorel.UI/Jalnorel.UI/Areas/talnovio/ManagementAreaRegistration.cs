@@ -19,7 +19,7 @@ namespace Jalnorel.UI.Areas.talnovio
                         AreaName + "/ManagementToolBox/{action}",
                         new { controller = "ManagementToolBox", action = "Index" },
                         null,
-                        new[] { "Mcms.UI.Framework.Controllers" }
+                        new[] { "Jalnorel.UI.Framework.Controllers" }
 
                     );
 
@@ -28,7 +28,7 @@ namespace Jalnorel.UI.Areas.talnovio
                         AreaName + "/NotFound/{action}",
                         new { controller = "NotFound", action = "Index" },
                         null,
-                        new[] { "Mcms.UI.Framework.Controllers" }
+                        new[] { "Jalnorel.UI.Framework.Controllers" }
 
                     );
 
@@ -37,7 +37,7 @@ namespace Jalnorel.UI.Areas.talnovio
                 AreaName + "/{controller}/{action}/{id}",
                 new { controller = "Home", action = "Index", id = UrlParameter.Optional },
                 null,
-                new[] { "Mcms.UI.Areas.talnovio.Controllers" }
+                new[] { "Jalnorel.UI.Areas.talnovio.Controllers" }
             );
         }
     }

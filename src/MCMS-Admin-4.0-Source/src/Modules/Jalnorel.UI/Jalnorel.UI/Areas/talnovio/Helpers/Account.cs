@@ -1,6 +1,6 @@
-using MCMS.Common;
-using MCMS.Common.Models.ViewModels;
-using MCMSServiceLibrary;
+using JALNOREL.Common;
+using JALNOREL.Common.Models.ViewModels;
+using JALNORELServiceLibrary;
 using Jalnorel.UI.Framework.Enums;
 using System;
 using System.DirectoryServices;

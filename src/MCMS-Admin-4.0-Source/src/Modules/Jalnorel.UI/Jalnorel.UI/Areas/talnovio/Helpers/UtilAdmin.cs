@@ -1,7 +1,7 @@
 using System.Resources;
 using System.Web;
-using MCMS.Common;
-using MCMS.Common.Helper;
+using JALNOREL.Common;
+using JALNOREL.Common.Helper;
 
 namespace Jalnorel.UI.Areas.talnovio.Helpers
 {

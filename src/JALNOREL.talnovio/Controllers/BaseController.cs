@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using JALNOREL.Common.Models.ViewModels;
+using JALNOREL.Common.Result;
+using JALNORELServiceLibrary;
+
+namespace JALNOREL.talnovio.Controllers
+{
+    /// <summary>
+    /// The admin's controllers: the signed-in user (from the session that the forms ticket fills) and the alerts the layout shows.
+    /// </summary>
+    public class BaseController : Controller
+    {
+        private List<UserRoleViewModel> roles;
+        private UserViewModel currentUser;
+
+        protected Guid UserId
+        {
+            get
+            {
+                Guid userId;
+                return Guid.TryParse(Convert.ToString(Session["UserId"]), out userId) ? userId : Guid.Empty;
+            }
+        }
+
+        protected List<UserRoleViewModel> Roles
+        {
+            get { return roles ?? (roles = ServiceHelper<IUserManagerService>.Use(s => s.GetUserRolesByUserId(UserId))); }
+        }
+
+        protected Guid RoleId
+        {
+            get { return Roles.Select(r => r.RoleId).FirstOrDefault(); }
+        }
+
+        protected UserViewModel CurrentUser
+        {
+            get
+            {
+                var account = Session["Account"] as AccountViewModel;
+                if (account != null && account.User != null && account.User.Id == UserId)
+                    return account.User;
+                return currentUser ?? (currentUser = ServiceHelper<IUserManagerService>.Use(s => s.GetAccountByUserName(User.Identity.Name)).User);
+            }
+        }
+
+        protected void NotificationAlert(IEnumerable<Alert> alerts)
+        {
+            TempData["Alerts"] = alerts.Select(a => a.Message).ToList();
+        }
+    }
+}

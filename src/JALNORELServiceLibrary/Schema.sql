@@ -1,0 +1,109 @@
+-- Jalnorel CMS database (SQLite): schema and seed data.
+-- Guids are stored as text, booleans as 0/1, dates as 'yyyy-MM-dd HH:mm:ss.fff'.
+
+CREATE TABLE [User] (
+    ContentId TEXT PRIMARY KEY,
+    Title TEXT NOT NULL,
+    Slug TEXT,
+    UserName TEXT NOT NULL UNIQUE COLLATE NOCASE,
+    Password TEXT,
+    Email TEXT,
+    IsLDAPUser INTEGER,
+    IsActive INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE Role (
+    Id TEXT PRIMARY KEY,
+    Title TEXT NOT NULL,
+    Slug TEXT NOT NULL,
+    IsActive INTEGER NOT NULL DEFAULT 1
+);
+
+CREATE TABLE UserRole (
+    UserId TEXT NOT NULL REFERENCES [User](ContentId),
+    RoleId TEXT NOT NULL REFERENCES Role(Id),
+    PRIMARY KEY (UserId, RoleId)
+);
+
+CREATE TABLE Site (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Title TEXT NOT NULL,
+    Domain TEXT
+);
+
+CREATE TABLE SiteLanguage (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    ContentId TEXT NOT NULL UNIQUE,
+    SiteId INTEGER NOT NULL REFERENCES Site(Id),
+    Title TEXT NOT NULL,
+    Slug TEXT NOT NULL,
+    IsActive INTEGER NOT NULL DEFAULT 1,
+    UpdateDate TEXT
+);
+
+CREATE TABLE Page (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    ParentPageId INTEGER REFERENCES Page(Id),
+    SiteLanguageId INTEGER NOT NULL REFERENCES SiteLanguage(Id),
+    ListId INTEGER,
+    IsParametrized INTEGER NOT NULL DEFAULT 0,
+    Title TEXT NOT NULL,
+    Slug TEXT,
+    Layout TEXT,
+    [Order] INTEGER NOT NULL DEFAULT 0,
+    CreatedBy TEXT,
+    UpdatedBy TEXT,
+    CreateDate TEXT,
+    UpdateDate TEXT
+);
+
+CREATE TABLE Setting (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    DataCacheOption INTEGER NOT NULL DEFAULT 0,
+    DataCacheDuration INTEGER NOT NULL DEFAULT 0,
+    MemCachedServer TEXT, MemcachedPoolName TEXT, MemcachedServerPort INTEGER NOT NULL DEFAULT 0,
+    IsMailServerAuthenticated INTEGER, MailServerUserName TEXT, MailServerPassword TEXT, MailServer TEXT, MailServerPort INTEGER NOT NULL DEFAULT 0,
+    IsProxyEnabled INTEGER, ProxyServer TEXT, ProxyServerPort INTEGER NOT NULL DEFAULT 0, IsProxyServerAuthenticated INTEGER, ProxyUserName TEXT, ProxyPassword TEXT,
+    UserAuthenticationOption INTEGER NOT NULL DEFAULT 1,
+    LdapServer TEXT, LdapServerPort INTEGER NOT NULL DEFAULT 0, LdapServerUserName TEXT, LdapServerPassword TEXT,
+    UpdateDate TEXT, UpdatedBy TEXT,
+    ManagementLogoUrl TEXT, SaveTheDataInPlace INTEGER NOT NULL DEFAULT 0, IsXsltActive INTEGER NOT NULL DEFAULT 0,
+    YouTubeApplicationName TEXT, YouTubeDeveloperKey TEXT, YouTubeUserName TEXT, YouTubePassword TEXT,
+    GuestUserId TEXT, DefaultSiteLanguageId INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE Log (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    TargetResource TEXT,
+    EventCode TEXT,
+    EventDetails TEXT,
+    Type TEXT,
+    CreateDate TEXT NOT NULL
+);
+
+-- Seed: the administrator (user name "admin", password "Admin.123"), its role, one site with two languages, the settings row.
+INSERT INTO Role (Id, Title, Slug, IsActive) VALUES ('6a1f3c2e-0d4b-4e7a-9c11-2f6b8d0e5a01', 'Admin', 'admin', 1);
+INSERT INTO [User] (ContentId, Title, Slug, UserName, Password, Email, IsLDAPUser, IsActive)
+VALUES ('0b9d6a43-52e1-4c0f-8f6e-3d2a71c4b902', 'Administrator', 'admin', 'admin', '7FE997C8D3B2DD1A1AE5E76B0ACC6084', 'admin@localhost', 0, 1);
+INSERT INTO UserRole (UserId, RoleId) VALUES ('0b9d6a43-52e1-4c0f-8f6e-3d2a71c4b902', '6a1f3c2e-0d4b-4e7a-9c11-2f6b8d0e5a01');
+INSERT INTO Site (Id, Title, Domain) VALUES (1, 'Jalnorel', 'localhost');
+INSERT INTO SiteLanguage (Id, ContentId, SiteId, Title, Slug, IsActive, UpdateDate) VALUES (1, 'c3e8a1d4-7b2f-4a90-b5e6-1f0d9c8b7a61', 1, 'Türkçe', 'tr', 1, '2026-01-01 00:00:00.000');
+INSERT INTO SiteLanguage (Id, ContentId, SiteId, Title, Slug, IsActive, UpdateDate) VALUES (2, 'd4f9b2e5-8c3a-4ba1-a6f7-2a1e0d9c8b72', 1, 'English', 'en', 1, '2026-01-01 00:00:00.000');
+INSERT INTO Setting (Id, UserAuthenticationOption, DefaultSiteLanguageId, UpdateDate) VALUES (1, 1, 1, '2026-01-01 00:00:00.000');
+
+CREATE TABLE PagePlugin (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PageId INTEGER NOT NULL REFERENCES Page(Id),
+    PluginName TEXT NOT NULL,
+    IsVisible INTEGER NOT NULL DEFAULT 1,
+    [Order] INTEGER NOT NULL DEFAULT 0,
+    OutputCacheDuration INTEGER,
+    IsOutputCacheParametrized INTEGER NOT NULL DEFAULT 0
+);
+
+CREATE TABLE PagePluginProperty (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    PagePluginId INTEGER NOT NULL REFERENCES PagePlugin(Id),
+    [Key] TEXT NOT NULL,
+    Value TEXT
+);

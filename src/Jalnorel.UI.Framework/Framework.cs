@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.Hosting;
+using System.Web.Mvc;
+using JALNOREL.Common.Models.ViewModels;
+using Kendo.Mvc;
+using JALNORELServiceLibrary;
+
+namespace Jalnorel.UI.Framework.Authorization
+{
+    /// <summary>Only a signed-in user passes; anyone else is sent to the sign-in screen.</summary>
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
+    public class SecureAttribute : AuthorizeAttribute
+    {
+    }
+}
+
+namespace Jalnorel.UI.Framework.Helper
+{
+    public static class KendoHelper
+    {
+        /// <summary>The value of the grid's filter on the member, or null when there is none.</summary>
+        public static string GetFilterValue(IList<IFilterDescriptor> filters, string member)
+        {
+            foreach (var filter in filters ?? new List<IFilterDescriptor>())
+            {
+                var descriptor = filter as FilterDescriptor;
+                if (descriptor != null && string.Equals(descriptor.Member, member, StringComparison.OrdinalIgnoreCase))
+                    return descriptor.Value == null ? null : Convert.ToString(descriptor.Value, System.Globalization.CultureInfo.InvariantCulture);
+                var composite = filter as CompositeFilterDescriptor;
+                var value = composite == null ? null : GetFilterValue(composite.FilterDescriptors, member);
+                if (value != null)
+                    return value;
+            }
+            return null;
+        }
+    }
+}
+
+namespace Jalnorel.UI.Framework.Initialize
+{
+    public static class ApplicationInitialization
+    {
+        /// <summary>Points |DataDirectory| at App_Data and creates the database when its file is missing.</summary>
+        public static void Execute()
+        {
+            if (AppDomain.CurrentDomain.GetData("DataDirectory") == null)
+                AppDomain.CurrentDomain.SetData("DataDirectory", HostingEnvironment.MapPath("~/App_Data"));
+            Database.CreateIfMissing();
+        }
+    }
+
+    public static class FirstRequestInitialization
+    {
+        private static readonly object Lock = new object();
+
+        /// <summary>Seeds the application's site map date, which every request compares with the database's.</summary>
+        public static void Initialize(HttpContext context)
+        {
+            if (context.Application["SiteMapLastUpdate"] != null)
+                return;
+            lock (Lock)
+            {
+                if (context.Application["SiteMapLastUpdate"] == null)
+                    context.Application["SiteMapLastUpdate"] = ServiceHelper<ISiteManagerService>.Use(s => s.GetSiteMapLastUpdate());
+            }
+        }
+    }
+}
+
+namespace Jalnorel.UI.Framework.Utilities
+{
+    public static class PageUtility
+    {
+        public static IEnumerable<SiteViewModel> GetAllSites()
+        {
+            return ServiceHelper<ISiteManagerService>.Use(s => s.GetAllSites());
+        }
+    }
+}
+
+namespace Jalnorel.UI.Framework.View
+{
+    /// <summary>Finds a plugin's views in its own folder; a plugin's routes carry its name as their area.</summary>
+    public class PluginRazorViewEngine : RazorViewEngine
+    {
+        public PluginRazorViewEngine()
+        {
+            AreaViewLocationFormats = new[] { "~/Modules/Plugins/{2}/Views/{1}/{0}.cshtml", "~/Modules/Plugins/{2}/Views/Shared/{0}.cshtml" };
+            AreaMasterLocationFormats = AreaViewLocationFormats;
+            AreaPartialViewLocationFormats = AreaViewLocationFormats;
+            ViewLocationFormats = new string[0];
+            MasterLocationFormats = new string[0];
+            PartialViewLocationFormats = new string[0];
+            FileExtensions = new[] { "cshtml" };
+        }
+    }
+
+    /// <summary>The admin's and the site's Razor views (.cshtml only).</summary>
+    public class CustomRazorViewEngine : RazorViewEngine
+    {
+        public CustomRazorViewEngine()
+        {
+            AreaViewLocationFormats = new[] { "~/Areas/{2}/Views/{1}/{0}.cshtml", "~/Areas/{2}/Views/Shared/{0}.cshtml" };
+            AreaMasterLocationFormats = AreaViewLocationFormats;
+            AreaPartialViewLocationFormats = AreaViewLocationFormats;
+            ViewLocationFormats = new[] { "~/Views/{1}/{0}.cshtml", "~/Views/Shared/{0}.cshtml" };
+            MasterLocationFormats = ViewLocationFormats;
+            PartialViewLocationFormats = ViewLocationFormats;
+            FileExtensions = new[] { "cshtml" };
+        }
+    }
+}
