@@ -43,9 +43,13 @@ namespace Jalnorel.UI.Framework.Initialize
 {
     public static class ApplicationInitialization
     {
-        /// <summary>Points |DataDirectory| at App_Data and creates the database when its file is missing.</summary>
+        /// <summary>
+        /// Points |DataDirectory| at App_Data and creates the database when its file is missing. Every request is routed,
+        /// since the application's root holds source folders named like its routes (talnovio, UI, web).
+        /// </summary>
         public static void Execute()
         {
+            System.Web.Routing.RouteTable.Routes.RouteExistingFiles = true;
             if (AppDomain.CurrentDomain.GetData("DataDirectory") == null)
                 AppDomain.CurrentDomain.SetData("DataDirectory", HostingEnvironment.MapPath("~/App_Data"));
             Database.CreateIfMissing();
@@ -91,9 +95,9 @@ namespace Jalnorel.UI.Framework.View
             AreaViewLocationFormats = new[] { "~/Modules/Plugins/{2}/Views/{1}/{0}.cshtml", "~/Modules/Plugins/{2}/Views/Shared/{0}.cshtml" };
             AreaMasterLocationFormats = AreaViewLocationFormats;
             AreaPartialViewLocationFormats = AreaViewLocationFormats;
-            ViewLocationFormats = new string[0];
-            MasterLocationFormats = new string[0];
-            PartialViewLocationFormats = new string[0];
+            ViewLocationFormats = new[] { "~/Modules/Plugins/{1}/Views/{0}.cshtml" };
+            MasterLocationFormats = ViewLocationFormats;
+            PartialViewLocationFormats = ViewLocationFormats;
             FileExtensions = new[] { "cshtml" };
         }
     }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Jalnorel.UI.MvcApplication" Language="C#" %>
