@@ -41,7 +41,7 @@ pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
 trap 'stop; exit 0' INT TERM
 trap stop EXIT
-MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$here/src/" /socket=tcp:127.0.0.1:"$FCGI_PORT" >"$run/fastcgi.log" 2>&1 &
+fastcgi-mono-server4 /applications=/:"$here/src/" /socket=tcp:127.0.0.1:"$FCGI_PORT" >"$run/fastcgi.log" 2>&1 &
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
 pids+=($!)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Web;
 using System.Web.Hosting;
@@ -102,9 +103,34 @@ namespace Jalnorel.UI.Framework.View
         }
     }
 
-    /// <summary>The admin's and the site's Razor views (.cshtml only).</summary>
+    /// <summary>The admin's and the site's Razor views (.cshtml only), found whatever the case of their file names.</summary>
     public class CustomRazorViewEngine : RazorViewEngine
     {
+        protected override bool FileExists(ControllerContext controllerContext, string virtualPath)
+        {
+            return Resolve(virtualPath) != null;
+        }
+
+        protected override IView CreateView(ControllerContext controllerContext, string viewPath, string masterPath)
+        {
+            return base.CreateView(controllerContext, Resolve(viewPath) ?? viewPath, masterPath);
+        }
+
+        protected override IView CreatePartialView(ControllerContext controllerContext, string partialPath)
+        {
+            return base.CreatePartialView(controllerContext, Resolve(partialPath) ?? partialPath);
+        }
+
+        private static string Resolve(string virtualPath)
+        {
+            var physical = HostingEnvironment.MapPath(virtualPath);
+            var directory = Path.GetDirectoryName(physical);
+            if (File.Exists(physical) || !Directory.Exists(directory))
+                return File.Exists(physical) ? virtualPath : null;
+            var match = Directory.GetFiles(directory).FirstOrDefault(f => string.Equals(Path.GetFileName(f), Path.GetFileName(physical), StringComparison.OrdinalIgnoreCase));
+            return match == null ? null : virtualPath.Substring(0, virtualPath.LastIndexOf('/') + 1) + Path.GetFileName(match);
+        }
+
         public CustomRazorViewEngine()
         {
             AreaViewLocationFormats = new[] { "~/Areas/{2}/Views/{1}/{0}.cshtml", "~/Areas/{2}/Views/Shared/{0}.cshtml" };

@@ -26,6 +26,7 @@ namespace Jalnorel.Tests
             listener.Stop();
             DatabasePath = Path.Combine(Path.GetTempPath(), "jalnorel-test-" + Port + ".db");
             File.Delete(DatabasePath);
+            Environment.SetEnvironmentVariable("JALNOREL_DB", DatabasePath);
             var start = new ProcessStartInfo("bash", Path.Combine(root, "start.sh")) { UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = Port.ToString();
             start.EnvironmentVariables["FCGI_PORT"] = (Port + 1 > 65535 ? Port - 1 : Port + 1).ToString();
