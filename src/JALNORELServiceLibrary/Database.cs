@@ -104,6 +104,7 @@ namespace JALNORELServiceLibrary
             using (var reader = command.ExecuteReader())
             {
                 var table = new DataTable();
+                new DataSet { EnforceConstraints = false }.Tables.Add(table);
                 table.Load(reader);
                 return table;
             }

@@ -18,7 +18,7 @@ namespace JALNORELServiceLibrary
 
         public static string SqlType(int dataType)
         {
-            return dataType == 3 || dataType == 21 ? "INTEGER" : dataType == 19 ? "REAL" : "TEXT";
+            return dataType == 3 || dataType == 21 ? "INTEGER" : "TEXT";
         }
 
         private static void CheckIdentifier(string name, string what)

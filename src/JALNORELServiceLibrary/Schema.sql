@@ -169,3 +169,36 @@ CREATE TABLE DataType (
 );
 INSERT INTO DataType (DataType, DataTypeName) VALUES (1, 'Metin'), (2, 'Uzun metin'), (3, 'Tam sayı'), (9, 'Tarih'), (19, 'Ondalık sayı'),
     (21, 'Evet/Hayır'), (22, 'Tarih ve saat'), (23, 'Saat'), (26, 'Dosya'), (50, 'Sorgu');
+
+-- One row per list item: its current version (LiveBundleGuid), whether that version is published, and its open task.
+CREATE TABLE Content (
+    ContentId TEXT PRIMARY KEY,
+    ListId INTEGER NOT NULL REFERENCES List(Id),
+    LiveBundleGuid TEXT,
+    IsLive INTEGER NOT NULL DEFAULT 0,
+    IsDeleted INTEGER NOT NULL DEFAULT 0,
+    TaskId TEXT,
+    CreatedBy TEXT, CreateDate TEXT, UpdateDate TEXT
+);
+
+-- A workflow task: the version (BundleGuid) at a step (ListWorkflowId, RoleId), held by a user (AssignedTo) or not.
+CREATE TABLE Task (
+    Id TEXT PRIMARY KEY,
+    ListId INTEGER NOT NULL REFERENCES List(Id),
+    ContentId TEXT NOT NULL REFERENCES Content(ContentId),
+    BundleGuid TEXT,
+    ListWorkflowId INTEGER,
+    RoleId TEXT,
+    AssignedTo TEXT,
+    TaskType INTEGER NOT NULL DEFAULT 2,
+    IsRejected INTEGER NOT NULL DEFAULT 0,
+    IsTerminated INTEGER NOT NULL DEFAULT 0,
+    CreatedBy TEXT, CreateDate TEXT, UpdateDate TEXT
+);
+
+-- The files of file columns; a version's column holds "<Id>:<file name>".
+CREATE TABLE ListItemFile (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    FileName TEXT NOT NULL,
+    Data BLOB NOT NULL
+);

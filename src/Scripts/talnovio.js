@@ -1,7 +1,8 @@
 // The admin's one shared grid script. A <table class="grid" data-read="…_Read url" data-columns="Member,…">
 // is filled from its read action, which gets Kendo's request fields: page, pageSize, sort ("Member-asc"),
 // filter ("Member~eq~'value'~and~…", from the inputs of <form data-grid="tableId">) and data-extra fields.
-// data-link="url with {Member}" adds a link to each row; data-edit-form="formId" an edit button that copies the row into
+// data-link="url with {Member}" adds a link to each row (data-link-missing for rows whose ContentId is null); a th with
+// data-member sorts by it; data-edit-form="formId" an edit button that copies the row into
 // that form, data-destroy="url" a delete button that posts the row. A <form class="grid-edit" data-grid-edit="tableId"
 // data-create="url" data-update="url"> posts its fields (to data-update when its Id is set) and reloads the grid;
 // the answer's errors or HTML go into #formId-result.
@@ -51,17 +52,19 @@
         if (table.getAttribute('data-sort')) body.append('sort', table.getAttribute('data-sort'));
         var form = document.querySelector('form[data-grid="' + table.id + '"]'), filters = [];
         if (form) Array.prototype.forEach.call(form.elements, function (e) {
-            if (e.name && e.value) filters.push(e.name + '~' + (e.getAttribute('data-op') || 'eq') + "~'" + e.value.replace(/'/g, "''") + "'");
+            var kind = e.getAttribute('data-kind');
+            if (e.name && e.value) filters.push(e.name + '~' + (e.getAttribute('data-op') || 'eq') + '~' + (kind === 'date' ? "datetime'" + e.value + "'" : kind === 'number' ? e.value : "'" + e.value.replace(/'/g, "''") + "'"));
         });
         if (filters.length) body.append('filter', filters.join('~and~'));
         fetch(table.getAttribute('data-read'), { method: 'POST', body: body, credentials: 'same-origin' })
             .then(function (r) { return r.json(); })
             .then(function (result) {
-                var tbody = table.tBodies[0], link = table.getAttribute('data-link');
+                var tbody = table.tBodies[0];
                 tbody.innerHTML = '';
                 (result.Data || []).forEach(function (row) {
                     var tr = tbody.insertRow();
                     table.getAttribute('data-columns').split(',').forEach(function (c) { tr.insertCell().textContent = text(row[c]); });
+                    var link = row.ContentId === null && table.getAttribute('data-link-missing') || table.getAttribute('data-link');
                     if (link) {
                         var a = document.createElement('a');
                         a.href = link.replace(/\{(\w+)\}/g, function (m, k) { return encodeURIComponent(row[k]); });
@@ -94,6 +97,13 @@
             load(table, 1);
             var form = document.querySelector('form[data-grid="' + table.id + '"]');
             if (form) form.addEventListener('submit', function (e) { e.preventDefault(); load(table, 1); });
+            Array.prototype.forEach.call(table.querySelectorAll('th[data-member]'), function (th) {
+                th.addEventListener('click', function () {
+                    var member = th.getAttribute('data-member');
+                    table.setAttribute('data-sort', member + (table.getAttribute('data-sort') === member + '-asc' ? '-desc' : '-asc'));
+                    load(table, 1);
+                });
+            });
             Array.prototype.forEach.call(document.querySelectorAll('form[data-grid-edit="' + table.id + '"]'), function (edit) {
                 edit.addEventListener('submit', function (e) {
                     e.preventDefault();

@@ -14,7 +14,14 @@ namespace JALNOREL.talnovio.Controllers
     public class BaseController : Controller
     {
         private List<UserRoleViewModel> roles;
-        private UserViewModel currentUser;
+
+        /// <summary>Puts the signed-in user's account back into the session when the session is new (the forms ticket outlives it).</summary>
+        protected override void Initialize(System.Web.Routing.RequestContext requestContext)
+        {
+            base.Initialize(requestContext);
+            if (Session != null && Session["Account"] == null && Request.IsAuthenticated)
+                Session["Account"] = ServiceHelper<IUserManagerService>.Use(s => s.GetAccountByUserName(User.Identity.Name));
+        }
 
         protected Guid UserId
         {
@@ -37,13 +44,7 @@ namespace JALNOREL.talnovio.Controllers
 
         protected UserViewModel CurrentUser
         {
-            get
-            {
-                var account = Session["Account"] as AccountViewModel;
-                if (account != null && account.User != null && account.User.Id == UserId)
-                    return account.User;
-                return currentUser ?? (currentUser = ServiceHelper<IUserManagerService>.Use(s => s.GetAccountByUserName(User.Identity.Name)).User);
-            }
+            get { return ((AccountViewModel)Session["Account"]).User; }
         }
 
         protected void NotificationAlert(IEnumerable<Alert> alerts)

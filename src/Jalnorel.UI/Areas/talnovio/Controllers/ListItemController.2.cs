@@ -117,12 +117,12 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                         if (sort.SortDirection == Kendo.Mvc.ListSortDirection.Ascending)
                         {
                             sortSet = true;
-                            query = query.SortAsc(column.FieldName);
+                            query = query.SortAsc(list.TableName + "." + column.FieldName);
                         }
                         else
                         {
                             sortSet = true;
-                            query = query.SortDesc(column.FieldName);
+                            query = query.SortDesc(list.TableName + "." + column.FieldName);
                         }
                     }
                 }
