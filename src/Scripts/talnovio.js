@@ -1,6 +1,6 @@
 // The admin's one shared grid script. A <table class="grid" data-read="…_Read url" data-columns="Member,…">
 // is filled from its read action, which gets Kendo's request fields: page, pageSize, sort ("Member-asc"),
-// filter ("Member~eq~'value'~and~…", from the inputs of <form data-grid="tableId">) and data-extra fields.
+// filter ("Member~eq~'value'~and~…", from the inputs of <form data-grid="tableId"> once it is submitted) and data-extra fields.
 // data-link="url with {Member}" adds a link to each row (data-link-missing for rows whose ContentId is null); a th with
 // data-member sorts by it; data-edit-form="formId" an edit button that copies the row into
 // that form, data-destroy="url" a delete button that posts the row. A <form class="grid-edit" data-grid-edit="tableId"
@@ -51,7 +51,7 @@
         body.append('pageSize', table.getAttribute('data-page-size') || '20');
         if (table.getAttribute('data-sort')) body.append('sort', table.getAttribute('data-sort'));
         var form = document.querySelector('form[data-grid="' + table.id + '"]'), filters = [];
-        if (form) Array.prototype.forEach.call(form.elements, function (e) {
+        if (form && form.hasAttribute('data-active')) Array.prototype.forEach.call(form.elements, function (e) {
             var kind = e.getAttribute('data-kind');
             if (e.name && e.value) filters.push(e.name + '~' + (e.getAttribute('data-op') || 'eq') + '~' + (kind === 'date' ? "datetime'" + e.value + "'" : kind === 'number' ? e.value : "'" + e.value.replace(/'/g, "''") + "'"));
         });
@@ -96,7 +96,7 @@
         Array.prototype.forEach.call(document.querySelectorAll('table.grid'), function (table) {
             load(table, 1);
             var form = document.querySelector('form[data-grid="' + table.id + '"]');
-            if (form) form.addEventListener('submit', function (e) { e.preventDefault(); load(table, 1); });
+            if (form) form.addEventListener('submit', function (e) { e.preventDefault(); form.setAttribute('data-active', ''); load(table, 1); });
             Array.prototype.forEach.call(table.querySelectorAll('th[data-member]'), function (th) {
                 th.addEventListener('click', function () {
                     var member = th.getAttribute('data-member');
