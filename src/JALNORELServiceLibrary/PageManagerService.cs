@@ -14,6 +14,11 @@ namespace JALNORELServiceLibrary
         /// <summary>The pages under the parent (the root pages when it is null), each with its full path: /language/slug/…</summary>
         public List<PageViewModel> GetChildPages(int? siteLanguageId, int? parentPageId, Guid userId)
         {
+            return AllPages(siteLanguageId).Where(p => p.ParentPageId == parentPageId).ToList();
+        }
+
+        private static List<PageViewModel> AllPages(int? siteLanguageId)
+        {
             var pages = Database.Query<PageViewModel>(PageColumns + "WHERE (@p0 IS NULL OR p.SiteLanguageId = @p0) ORDER BY p.[Order], p.Id", siteLanguageId);
             var languages = Database.Query<SiteLanguageViewModel>("SELECT Id, Slug FROM SiteLanguage").ToDictionary(l => l.Id, l => l.Slug);
             var byId = pages.ToDictionary(p => p.Id);
@@ -25,12 +30,13 @@ namespace JALNORELServiceLibrary
                 string language;
                 page.FullPath = "/" + (languages.TryGetValue(page.SiteLanguageId, out language) ? language + "/" : "") + string.Join("/", path);
             }
-            return pages.Where(p => p.ParentPageId == parentPageId).ToList();
+            return pages;
         }
 
         public PageViewModel GetPageByPageId(int id)
         {
-            return Database.Single<PageViewModel>(PageColumns + "WHERE p.Id = @p0", id);
+            var page = Database.Single<PageViewModel>(PageColumns + "WHERE p.Id = @p0", id);
+            return page == null ? null : AllPages(page.SiteLanguageId).First(p => p.Id == id);
         }
 
         public PageViewModel GetPageById(int pageId)

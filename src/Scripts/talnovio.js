@@ -86,6 +86,16 @@
             });
     }
 
+    // A <form data-target="elementId"> posts by fetch and shows the answer (a partial view) in that element.
+    document.addEventListener('submit', function (e) {
+        var form = e.target, target = document.getElementById(form.getAttribute('data-target'));
+        if (!target) return;
+        e.preventDefault();
+        fetch(form.action, { method: 'POST', body: new FormData(form), credentials: 'same-origin' })
+            .then(function (r) { return r.text(); })
+            .then(function (t) { target.innerHTML = t; document.dispatchEvent(new Event('talnovio:loaded')); });
+    });
+
     window.talnovioGrid = load;
     document.addEventListener('DOMContentLoaded', function () {
         Array.prototype.forEach.call(document.querySelectorAll('select[data-options]'), function (select) {
