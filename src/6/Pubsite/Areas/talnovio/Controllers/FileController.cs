@@ -286,8 +286,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 parentDir = new DirectoryInfo(Server.MapPath("~/" + CurrentFolderId));
             }
 
-            var selectedPath = parentDir + "\\" + folderName;
-            var oldPath = parentDir + "\\" + oldFolderName;
+            var selectedPath = Path.Combine(parentDir.FullName, folderName);
+            var oldPath = Path.Combine(parentDir.FullName, oldFolderName ?? "");
 
             if (!string.IsNullOrEmpty(oldFolderName) && Directory.Exists(oldPath) && !Directory.Exists(selectedPath))
             {
