@@ -46,7 +46,7 @@ namespace JALNORELServiceLibrary
 
         public static SqliteConnection Open()
         {
-            var connection = new SqliteConnection("Data Source=" + FilePath + ";Version=3;");
+            var connection = new SqliteConnection("Data Source=" + FilePath + ";Version=3;Enlist=False;");
             connection.Open();
             return connection;
         }

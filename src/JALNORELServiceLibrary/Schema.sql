@@ -202,3 +202,17 @@ CREATE TABLE ListItemFile (
     FileName TEXT NOT NULL,
     Data BLOB NOT NULL
 );
+
+-- The modules (plugins) known to the sites, and the roles that may use each on a site.
+CREATE TABLE Module (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    Alias TEXT NOT NULL UNIQUE,
+    Title TEXT
+);
+
+CREATE TABLE SiteModuleRole (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    ModuleId INTEGER NOT NULL REFERENCES Module(Id),
+    SiteId INTEGER REFERENCES Site(Id),
+    RoleId TEXT REFERENCES Role(Id)
+);

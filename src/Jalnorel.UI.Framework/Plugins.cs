@@ -10,6 +10,7 @@ using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.Common.Plugins;
 using JALNOREL.Common.Runtime.Serialization;
 using Jalnorel.UI.Framework.Services;
+using Jalnorel.UI.Framework.Web.Mvc.Routing;
 
 namespace Jalnorel.UI.Framework.Services
 {
@@ -18,21 +19,19 @@ namespace Jalnorel.UI.Framework.Services
     {
         public const string PluginInfoFileName = "plugin.json";
         private static readonly PluginService instance = new PluginService();
-        private List<PluginInfo> plugins;
-
         public static PluginService Instance
         {
             get { return instance; }
         }
 
-        private List<PluginInfo> Plugins
+        private static List<PluginInfo> Plugins
         {
             get
             {
                 var root = HostingEnvironment.MapPath(PluginPath.PluginsVirtualPath);
-                return plugins ?? (plugins = !Directory.Exists(root) ? new List<PluginInfo>()
+                return !Directory.Exists(root) ? new List<PluginInfo>()
                     : Directory.GetDirectories(root).Select(d => Path.Combine(d, PluginInfoFileName)).Where(File.Exists)
-                        .Select(f => JsonSerializationHelper.DeserializeFile<PluginInfo>(f)).Where(p => p != null && p.PluginName != null).ToList());
+                        .Select(f => JsonSerializationHelper.DeserializeFile<PluginInfo>(f)).Where(p => p != null && p.PluginName != null).ToList();
             }
         }
 
@@ -46,9 +45,16 @@ namespace Jalnorel.UI.Framework.Services
             return SelectAll().FirstOrDefault(p => string.Equals(p.PluginName, name, StringComparison.OrdinalIgnoreCase));
         }
 
+        /// <summary>Gives the installed plugins their routes again, loading the assemblies of new ones.</summary>
         public void ReLoad()
         {
-            plugins = null;
+            using (RouteTable.Routes.GetWriteLock())
+            {
+                foreach (var route in RouteTable.Routes.OfType<Route>().Where(r => r.DataTokens != null && r.DataTokens.ContainsKey("plugin")).ToList())
+                    RouteTable.Routes.Remove(route);
+                PluginRegistration.RegisterAdminPlugin();
+                PluginRegistration.RegisterAllExecutableAction();
+            }
         }
 
         /// <summary>The properties that the page plugin's info file declares, with the values the page saved.</summary>
@@ -108,6 +114,7 @@ namespace Jalnorel.UI.Framework.Web.Mvc.Routing
                 var route = RouteTable.Routes.MapRoute(prefix + plugin.PluginName, prefix + plugin.PluginName + "/{controller}/{action}/{id}",
                     new { action = "Index", id = UrlParameter.Optional }, namespaces);
                 route.DataTokens["area"] = plugin.PluginName;
+                route.DataTokens["plugin"] = plugin.PluginName;
                 route.DataTokens["UseNamespaceFallback"] = false;
             }
         }

@@ -274,7 +274,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 //temp dizinindeken json dosyasını okuyoruz
                 var fileName = Path.Combine(tempOldFolder, PluginService.PluginInfoFileName);
                 var pluginInfo = JsonSerializationHelper.DeserializeFile<PluginInfo>(fileName);
-                var pluginViewModelSelectByName = PluginService.Instance.SelectByPluginName(pluginViewModel.PluginName);
+                var pluginViewModelSelectByName = PluginService.Instance.SelectByPluginName(pluginInfo.PluginName);
                 if (pluginViewModelSelectByName != null)
                 {
                     operationResult.ResultType = ResultType.Failed;
