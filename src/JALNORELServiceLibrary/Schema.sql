@@ -216,3 +216,26 @@ CREATE TABLE SiteModuleRole (
     SiteId INTEGER REFERENCES Site(Id),
     RoleId TEXT REFERENCES Role(Id)
 );
+
+-- Saved queries: JSON over the lists or SQL with $name$ parameters.
+CREATE TABLE DataSource (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    [Key] TEXT NOT NULL,
+    Title TEXT NOT NULL,
+    Query TEXT,
+    DataSourceType INTEGER NOT NULL DEFAULT 0,
+    CacheDuraction INTEGER NOT NULL DEFAULT 0,
+    StoredProcedureName TEXT,
+    CreateDate TEXT,
+    CreatedBy TEXT
+);
+
+CREATE TABLE DataSourceParameter (
+    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+    DataSourceId INTEGER NOT NULL REFERENCES DataSource(Id),
+    Name TEXT NOT NULL,
+    DataType INTEGER NOT NULL DEFAULT 1,
+    DefaultValue TEXT,
+    LookupListId INTEGER,
+    IsOut INTEGER NOT NULL DEFAULT 0
+);
