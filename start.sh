@@ -41,7 +41,13 @@ pids=()
 stop() { kill "${pids[@]}" 2>/dev/null || true; wait 2>/dev/null || true; }
 trap 'stop; exit 0' INT TERM
 trap stop EXIT
-fastcgi-mono-server4 /applications=/:"$here/src/" /socket=tcp:127.0.0.1:"$FCGI_PORT" >"$run/fastcgi.log" 2>&1 &
+# Debian's fastcgi-mono-server4, run from a copy whose config sets the legacy unhandled-exception policy: an exception
+# in a background thread (Mono's LDAP reader, mono/mono#21106) ends that thread, not the site.
+mkdir -p "$run/host"
+cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe /usr/lib/mono/4.5/Mono.WebServer2.dll "$run/host/"
+sed 's#</configuration>#\t<runtime><legacyUnhandledExceptionPolicy enabled="1"/></runtime>\n</configuration>#' \
+    /usr/lib/mono/4.5/fastcgi-mono-server4.exe.config >"$run/host/fastcgi-mono-server4.exe.config"
+mono "$run/host/fastcgi-mono-server4.exe" /applications=/:"$here/src/" /socket=tcp:127.0.0.1:"$FCGI_PORT" >"$run/fastcgi.log" 2>&1 &
 pids+=($!)
 nginx -c "$run/nginx.conf" -p "$run" &
 pids+=($!)

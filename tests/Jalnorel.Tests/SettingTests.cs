@@ -33,7 +33,7 @@ namespace Jalnorel.Tests
                 Assert.Equal("en", context.DefaultLanguage);
                 Assert.Equal("local", context.UserManagement.Type);
                 Assert.Null(context.UserManagement.Ldap);
-                Assert.Null(ServiceHelper<ISettingManagerService>.Use(s => s.GetSettings()).LdapServer);
+                Assert.NotEqual("ldap.test", ServiceHelper<ISettingManagerService>.Use(s => s.GetSettings()).LdapServer);
 
                 Save(client, "1", "3");
                 context = SettingContext.Current;

@@ -20,16 +20,13 @@ namespace Jalnorel.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "start.sh")))
                 root = Path.GetDirectoryName(root);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            Port = FreePort();
             DatabasePath = Path.Combine(Path.GetTempPath(), "jalnorel-test-" + Port + ".db");
             File.Delete(DatabasePath);
             Environment.SetEnvironmentVariable("JALNOREL_DB", DatabasePath);
             var start = new ProcessStartInfo("bash", Path.Combine(root, "start.sh")) { UseShellExecute = false };
             start.EnvironmentVariables["PORT"] = Port.ToString();
-            start.EnvironmentVariables["FCGI_PORT"] = (Port + 1 > 65535 ? Port - 1 : Port + 1).ToString();
+            start.EnvironmentVariables["FCGI_PORT"] = FreePort().ToString();
             start.EnvironmentVariables["JALNOREL_DB"] = DatabasePath;
             start.EnvironmentVariables["SKIP_BUILD"] = "1";
             process = Process.Start(start);
@@ -51,6 +48,15 @@ namespace Jalnorel.Tests
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public int Port { get; private set; }

@@ -21,6 +21,13 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         [HttpPost]
         public ActionResult Login(string userName, string password, string returnUrl)
         {
+            if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password))
+            {
+                ViewBag.UserName = userName;
+                ViewBag.Message = "Kullanıcı adı ve şifre boş geçilemez.";
+                return View();
+            }
+
             var account = new Account();
             var result = account.GetCurrentUserAccount(userName ?? string.Empty, password ?? string.Empty);
             var signedIn = Session["Account"] as AccountViewModel;

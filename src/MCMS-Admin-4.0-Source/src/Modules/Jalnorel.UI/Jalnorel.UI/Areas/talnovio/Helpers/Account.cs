@@ -57,6 +57,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                         break;
                     case "ldap":
                         result = LoginLDAPAuthentication(GetDirectoryUser(), UserName, Password);
+                        SetAccountDefaultValue(GetUserAccountControlResult(result, false));
                         break;
                     default:
                         break;
@@ -411,7 +412,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                                     DirectoryEntry dirEntri = GetDirectoryUser(UserName, Password);
                                     string name = dirEntri.Name;
                                 }
-                                catch (DirectoryServicesCOMException)
+                                catch (Exception)
                                 {
                                     returnString = LoginResult.UserDoesNotExist;
                                 }
