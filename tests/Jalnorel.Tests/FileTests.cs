@@ -51,18 +51,11 @@ namespace Jalnorel.Tests
             }
             finally
             {
-                foreach (var directory in Directory.GetDirectories(Path.Combine(FindRoot(), "src", "documents"), folder + "*"))
+                foreach (var directory in Directory.GetDirectories(Path.Combine(SiteFixture.Root(), "src", "documents"), folder + "*"))
                     Directory.Delete(directory, true);
             }
         }
 
-        private static string FindRoot()
-        {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh")))
-                root = Path.GetDirectoryName(root);
-            return root;
-        }
 
         [Fact]
         public void A_user_without_the_admin_role_is_refused_a_new_folder()

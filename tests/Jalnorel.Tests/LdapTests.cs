@@ -16,9 +16,7 @@ namespace Jalnorel.Tests
 
         public DirectoryFixture()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh")))
-                root = Path.GetDirectoryName(root);
+            var root = SiteFixture.Root();
             Port = SiteFixture.FreePort();
             var start = new ProcessStartInfo("bash", Path.Combine(root, "stubs", "ldap", "start-ldap.sh")) { UseShellExecute = false };
             start.EnvironmentVariables["LDAP_PORT"] = Port.ToString();

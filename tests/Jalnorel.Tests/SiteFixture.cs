@@ -17,9 +17,7 @@ namespace Jalnorel.Tests
 
         public SiteFixture()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "start.sh")))
-                root = Path.GetDirectoryName(root);
+            var root = Root();
             Port = FreePort();
             DatabasePath = Path.Combine(Path.GetTempPath(), "jalnorel-test-" + Port + ".db");
             File.Delete(DatabasePath);
@@ -48,6 +46,15 @@ namespace Jalnorel.Tests
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        /// <summary>The repository's root: the folder of start.sh.</summary>
+        public static string Root()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "start.sh")))
+                root = Path.GetDirectoryName(root);
+            return root;
         }
 
         public static int FreePort()
