@@ -25,10 +25,19 @@ namespace JALNORELServiceLibrary
             return "[" + list.TableName + "History]";
         }
 
-        private static List<string> StoredColumns(string table)
+        /// <summary>The History table's columns that a copy of a version carries (all but Id and BundleGuid), bracketed.</summary>
+        private static string StoredColumns(ListViewModel list)
         {
-            return Database.Table("PRAGMA table_info(" + table + ")").Rows.Cast<DataRow>().Select(r => r["name"].ToString())
-                .Where(n => n != "Id" && n != "BundleGuid").ToList();
+            return string.Join(", ", Database.Table("PRAGMA table_info(" + History(list) + ")").Rows.Cast<DataRow>().Select(r => r["name"].ToString())
+                .Where(n => n != "Id" && n != "BundleGuid").Select(n => "[" + n + "]"));
+        }
+
+        /// <summary>Copies a version's rows, but the one of the site language, into a new version.</summary>
+        private static void CopyOtherLanguages(ListViewModel list, string fromBundle, string toBundle, Guid siteLanguageId)
+        {
+            var columns = StoredColumns(list);
+            Database.Execute("INSERT INTO " + History(list) + " (BundleGuid, " + columns + ") SELECT @p0, " + columns + " FROM " + History(list) + " WHERE BundleGuid = @p1 AND SiteLanguageId <> @p2",
+                toBundle, fromBundle, siteLanguageId);
         }
 
         private static DataRow VersionRow(ListViewModel list, string bundleGuid, Guid siteLanguageId)
@@ -126,11 +135,7 @@ namespace JALNORELServiceLibrary
             if (content == null)
                 Database.Execute("INSERT INTO Content (ContentId, ListId, CreatedBy, CreateDate) VALUES (@p0, @p1, @p2, @p3)", result.ContentId, list.Id, userId, DateTime.Now);
             else if (content.LiveBundleGuid != null)
-            {
-                var columns = string.Join(", ", StoredColumns(History(list)).Select(c => "[" + c + "]"));
-                Database.Execute("INSERT INTO " + History(list) + " (BundleGuid, " + columns + ") SELECT @p0, " + columns + " FROM " + History(list) + " WHERE BundleGuid = @p1 AND SiteLanguageId <> @p2",
-                    bundle, content.LiveBundleGuid, siteLanguageId);
-            }
+                CopyOtherLanguages(list, content.LiveBundleGuid, bundle, siteLanguageId);
             row["ContentId"] = result.ContentId;
             row["SiteLanguageId"] = siteLanguageId;
             row["BundleGuid"] = bundle;
@@ -145,7 +150,7 @@ namespace JALNORELServiceLibrary
         /// <summary>Publishes the item's current version: it is copied into the items table and its task ends.</summary>
         private static void Publish(ListViewModel list, Guid contentId)
         {
-            var columns = string.Join(", ", StoredColumns(History(list)).Select(c => "[" + c + "]"));
+            var columns = StoredColumns(list);
             Database.Execute("DELETE FROM [" + list.TableName + "] WHERE ContentId = @p0", contentId);
             Database.Execute("INSERT INTO [" + list.TableName + "] (BundleGuid, " + columns + ") SELECT BundleGuid, " + columns + " FROM " + History(list) + " WHERE BundleGuid = (SELECT LiveBundleGuid FROM Content WHERE ContentId = @p0)", contentId);
             Database.Execute("UPDATE Task SET IsTerminated = 1, UpdateDate = @p1 WHERE ContentId = @p0 AND IsTerminated = 0", contentId, DateTime.Now);
@@ -230,9 +235,7 @@ namespace JALNORELServiceLibrary
             if (content == null || language == null)
                 return new UpdateResult { ResultType = ResultType.Failed, Alerts = { new Alert { Message = "Kayıt bulunamadı." } } };
             var bundle = Guid.NewGuid().ToString();
-            var columns = string.Join(", ", StoredColumns(History(list)).Select(c => "[" + c + "]"));
-            Database.Execute("INSERT INTO " + History(list) + " (BundleGuid, " + columns + ") SELECT @p0, " + columns + " FROM " + History(list) + " WHERE BundleGuid = @p1 AND SiteLanguageId <> @p2",
-                bundle, content.LiveBundleGuid, language.ContentId);
+            CopyOtherLanguages(list, content.LiveBundleGuid, bundle, language.ContentId);
             Database.Execute("UPDATE Content SET LiveBundleGuid = @p0, IsLive = 0, UpdateDate = @p1 WHERE ContentId = @p2", bundle, DateTime.Now, contentId);
             Database.Execute("UPDATE Task SET BundleGuid = @p0 WHERE ContentId = @p1 AND IsTerminated = 0", bundle, contentId);
             return new UpdateResult { ResultType = ResultType.Success };

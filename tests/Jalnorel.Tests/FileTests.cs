@@ -17,10 +17,6 @@ namespace Jalnorel.Tests
             this.site = site;
         }
 
-        private string Get(HttpClient client, string path)
-        {
-            return WebUtility.HtmlDecode(client.GetAsync(site.Url(path)).Result.Content.ReadAsStringAsync().Result);
-        }
 
         [Fact]
         public void A_file_uploaded_into_a_new_folder_is_listed_with_its_size_and_found_by_name()
@@ -30,10 +26,10 @@ namespace Jalnorel.Tests
             var path = "/documents/" + folder;
             try
             {
-                Assert.Contains("CurrentFolderId", Get(client, "/talnovio/File/GetFolderMenuItemWindow?command=newFolder&folderPath=/documents&currentFolderId=0"));
+                Assert.Contains("CurrentFolderId", site.Get(client, "/talnovio/File/GetFolderMenuItemWindow?command=newFolder&folderPath=/documents&currentFolderId=0"));
                 Assert.Equal("2", site.Post(client, "/talnovio/File/NewOrUpdateFolder", "folderName", folder + "x", "CurrentFolderId", "0").Content.ReadAsStringAsync().Result);
                 Assert.Equal("1", site.Post(client, "/talnovio/File/NewOrUpdateFolder", "folderName", folder, "oldFolderName", folder + "x", "CurrentFolderId", "0").Content.ReadAsStringAsync().Result);
-                Assert.Contains("\"id\":\"" + path + "\"", Get(client, "/talnovio/File/GetFolders?id=0"));
+                Assert.Contains("\"id\":\"" + path + "\"", site.Get(client, "/talnovio/File/GetFolders?id=0"));
 
                 var upload = new MultipartFormDataContent();
                 upload.Add(new StringContent(path), "folderPath");
@@ -41,11 +37,11 @@ namespace Jalnorel.Tests
                 upload.Add(new ByteArrayContent(new byte[10]), "attachments", "not.txt");
                 Assert.Equal(HttpStatusCode.OK, client.PostAsync(site.Url("/talnovio/File/UploadFile"), upload).Result.StatusCode);
 
-                var listed = Get(client, "/talnovio/File/GetFilesForGrid?folderPath=" + path);
+                var listed = site.Get(client, "/talnovio/File/GetFilesForGrid?folderPath=" + path);
                 Assert.Contains("\"Total\":2", listed);
                 Assert.Contains("\"Filename\":\"rapor.pdf\",\"IsImage\":false,\"FileDirectory\":\"" + path + "/rapor.pdf\"", listed);
                 Assert.Contains("\"FileSize\":3", listed);
-                var found = Get(client, "/talnovio/File/GetFilesByName?id=" + path + "&searchCriteria=rap");
+                var found = site.Get(client, "/talnovio/File/GetFilesByName?id=" + path + "&searchCriteria=rap");
                 Assert.Contains("rapor.pdf", found);
                 Assert.DoesNotContain("not.txt", found);
             }
@@ -64,7 +60,7 @@ namespace Jalnorel.Tests
                 System.Web.Security.FormsAuthentication.HashPasswordForStoringInConfigFile("Reader.1", "md5"));
             var client = site.SignIn("reader", "Reader.1");
             foreach (var command in new[] { "newFolder", "edit" })
-                Assert.Contains("yetkiniz bulunmamaktadır!", Get(client, "/talnovio/File/GetFolderMenuItemWindow?command=" + command + "&folderPath=/documents&currentFolderId=/documents/x"));
+                Assert.Contains("yetkiniz bulunmamaktadır!", site.Get(client, "/talnovio/File/GetFolderMenuItemWindow?command=" + command + "&folderPath=/documents&currentFolderId=/documents/x"));
         }
     }
 }

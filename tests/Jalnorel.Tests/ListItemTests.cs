@@ -20,10 +20,6 @@ namespace Jalnorel.Tests
             this.site = site;
         }
 
-        private static string Text(HttpResponseMessage response)
-        {
-            return WebUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
-        }
 
         /// <summary>A list with a date column (its id is the second value) and its Title column's id.</summary>
         private Tuple<int, int, int> ListWithDate(HttpClient client, string tableName)
@@ -63,12 +59,12 @@ namespace Jalnorel.Tests
             var contentId = ContentIdOf(New(admin, list.Item1, "Kaydet", "Field" + list.Item3, "İlk yazı", "Field" + list.Item2, "2026-12-01"));
             var edit = "/talnovio/ListItem/Edit/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish;
             var fields = new[] { "Field" + list.Item3, "İlk yazı", "Field" + list.Item2, "2026-12-01", "btnAction", "Onayla" };
-            Func<string> live = () => Text(site.Post(admin, "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1", "page", "1", "pageSize", "10"));
+            Func<string> live = () => SiteFixture.Text(site.Post(admin, "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1", "page", "1", "pageSize", "10"));
 
             site.Post(admin, edit, fields);
             Assert.DoesNotContain("İlk yazı", live());
-            Assert.Contains("Bu iş akışı adımını onaylama yetkiniz yok.", Text(site.Post(admin, edit, fields)));
-            Assert.Contains("İşlem başarılı", Text(site.Post(site.SignIn("editor", "Editor.1"), edit, fields)));
+            Assert.Contains("Bu iş akışı adımını onaylama yetkiniz yok.", SiteFixture.Text(site.Post(admin, edit, fields)));
+            Assert.Contains("İşlem başarılı", SiteFixture.Text(site.Post(site.SignIn("editor", "Editor.1"), edit, fields)));
             Assert.Contains("İlk yazı", live());
             Assert.Equal(1L, Database.Scalar("SELECT COUNT(*) FROM Article WHERE ContentId = @p0", contentId));
         }
@@ -78,7 +74,7 @@ namespace Jalnorel.Tests
         {
             var client = site.SignIn();
             var list = ListWithDate(client, "Note");
-            var page = Text(New(client, list.Item1, "Kaydet", "Field" + list.Item2, "not a date"));
+            var page = SiteFixture.Text(New(client, list.Item1, "Kaydet", "Field" + list.Item2, "not a date"));
             Assert.Contains("Başlık alanı zorunludur.", page);
             Assert.Contains("Tarih alanının değeri geçersiz.", page);
             Assert.Equal(0L, Database.Scalar("SELECT COUNT(*) FROM NoteHistory"));
@@ -90,14 +86,14 @@ namespace Jalnorel.Tests
             var client = site.SignIn();
             var list = ListWithDate(client, "Event");
             foreach (var item in new[] { "Konser|2026-01-10", "Konferans|2026-03-05", "Sergi|2026-02-01" })
-                Assert.Contains("İşlem başarılı", Text(New(client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1])));
+                Assert.Contains("İşlem başarılı", SiteFixture.Text(New(client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1])));
             var read = "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1";
 
-            var filtered = Text(site.Post(client, read, "page", "1", "pageSize", "10", "sort", "Field_" + list.Item2 + "-desc",
+            var filtered = SiteFixture.Text(site.Post(client, read, "page", "1", "pageSize", "10", "sort", "Field_" + list.Item2 + "-desc",
                 "filter", "Filter" + list.Item3 + "~eq~'Kon'~and~FilterMin" + list.Item2 + "~eq~datetime'2026-02-01'"));
             Assert.Contains("\"Total\":1", filtered);
             Assert.Contains("Konferans", filtered);
-            var sorted = Text(site.Post(client, read, "page", "2", "pageSize", "1", "sort", "Field_" + list.Item3 + "-asc"));
+            var sorted = SiteFixture.Text(site.Post(client, read, "page", "2", "pageSize", "1", "sort", "Field_" + list.Item3 + "-asc"));
             Assert.Contains("\"Total\":3", sorted);
             Assert.Contains("Konser", sorted);
             Assert.DoesNotContain("Sergi", sorted);
@@ -106,9 +102,9 @@ namespace Jalnorel.Tests
             var oldBundle = (string)Database.Scalar("SELECT BundleGuid FROM Event WHERE Title = 'Sergi'");
             site.Post(client, "/talnovio/ListItem/Edit/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish,
                 "Field" + list.Item3, "Resim sergisi", "Field" + list.Item2, "2026-02-01", "btnAction", "Kaydet");
-            var versions = Text(client.GetAsync(site.Url("/talnovio/ListItem/Versiyonlar/" + list.Item1 + "?contentId=" + contentId)).Result);
+            var versions = site.Get(client, "/talnovio/ListItem/Versiyonlar/" + list.Item1 + "?contentId=" + contentId);
             Assert.Contains(oldBundle, versions);
-            var earlier = Text(client.GetAsync(site.Url("/talnovio/ListItem/View/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish + "&bundleGuid=" + oldBundle)).Result);
+            var earlier = site.Get(client, "/talnovio/ListItem/View/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish + "&bundleGuid=" + oldBundle);
             Assert.Contains("value=\"Sergi\"", earlier);
             Assert.Contains("value=\"2026-02-01\"", earlier);
         }

@@ -15,10 +15,6 @@ namespace Jalnorel.Tests
             this.site = site;
         }
 
-        private string Text(HttpResponseMessage response)
-        {
-            return WebUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
-        }
 
         /// <summary>Creates a list through ListInfo and answers its id.</summary>
         public static int CreateList(SiteFixture site, HttpClient client, string title, string tableName)
@@ -34,7 +30,7 @@ namespace Jalnorel.Tests
             var client = site.SignIn();
             var listId = CreateList(site, client, "Ürünler", "Product");
             client.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + listId)).Wait();
-            Assert.Contains("İşlem Başarılı", Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost",
+            Assert.Contains("İşlem Başarılı", SiteFixture.Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost",
                 "Id", "0", "ListId", listId.ToString(), "Title", "Fiyat", "FieldName", "Price", "Type", "19", "IsGrid", "true")));
             Assert.Equal(HttpStatusCode.Found, site.Post(client, "/talnovio/List/ListColumnInfo?listId=" + listId).StatusCode);
             foreach (var table in new[] { "Product", "ProductHistory" })
@@ -46,15 +42,15 @@ namespace Jalnorel.Tests
         public void ListInfo_and_the_column_form_refuse_what_they_must()
         {
             var client = site.SignIn();
-            var page = Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "", "TableName", "", "Type", "0"));
+            var page = SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "", "TableName", "", "Type", "0"));
             Assert.Contains("Başlık alanı boş geçilemez", page);
             Assert.Contains("Tablo adı alanı boş geçilemez", page);
             Assert.Contains("Liste Tipini Seçmeniz Gerekmektedir", page);
-            Assert.Contains("tablo adı olarak kullanmanıza izin verilmedi", Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Content", "TableName", "Other", "Type", "1")));
+            Assert.Contains("tablo adı olarak kullanmanıza izin verilmedi", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Content", "TableName", "Other", "Type", "1")));
             CreateList(site, client, "Etiketler", "Tag");
-            Assert.Contains("Bu tablo adı zaten kullanılıyor", Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Etiket", "TableName", "tag", "Type", "1")));
-            Assert.Contains("yalnızca harf, rakam ve _", Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "X", "TableName", "x; DROP TABLE List", "Type", "1")));
-            Assert.Contains("Field name alanı boş geçilemez", Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", "1", "Title", "T", "FieldName", "", "Type", "1")));
+            Assert.Contains("Bu tablo adı zaten kullanılıyor", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Etiket", "TableName", "tag", "Type", "1")));
+            Assert.Contains("yalnızca harf, rakam ve _", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "X", "TableName", "x; DROP TABLE List", "Type", "1")));
+            Assert.Contains("Field name alanı boş geçilemez", SiteFixture.Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", "1", "Title", "T", "FieldName", "", "Type", "1")));
         }
 
         [Fact]
@@ -66,18 +62,18 @@ namespace Jalnorel.Tests
             const string adminRole = "6a1f3c2e-0d4b-4e7a-9c11-2f6b8d0e5a01";
 
             site.Post(client, "/talnovio/List/EditingInlineCreate?baseListId=" + listId, "RoleId", adminRole, "AllowDelete", "true");
-            var permissions = Text(site.Post(client, "/talnovio/List/PermissionRead", "listId", listId));
+            var permissions = SiteFixture.Text(site.Post(client, "/talnovio/List/PermissionRead", "listId", listId));
             Assert.Contains("\"Total\":2", permissions);
             Assert.Contains("\"AllowRead\":true,\"AllowChange\":true,\"AllowDelete\":true", permissions);
 
             site.Post(client, "/talnovio/List/ListWorkflowEditing?baseListId=" + listId, "Id", "0", "RoleId", adminRole, "Title", "Yayın onayı", "Order", "1");
-            var steps = Text(site.Post(client, "/talnovio/List/ListWorkflowRead", "listId", listId));
+            var steps = SiteFixture.Text(site.Post(client, "/talnovio/List/ListWorkflowRead", "listId", listId));
             Assert.Contains("\"Total\":2", steps);
             Assert.True(steps.IndexOf("\"Order\":0") < steps.IndexOf("Yayın onayı"));
 
             var columnId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", int.Parse(listId)).ToString();
             site.Post(client, "/talnovio/List/EditingInline_Create", "Id", "0", "ListColumnId", columnId, "RelatedListId", relatedId);
-            Assert.Contains("\"RelatedListTableName\":\"Section\"", Text(site.Post(client, "/talnovio/List/EditingInline_Read", "listId", listId)));
+            Assert.Contains("\"RelatedListTableName\":\"Section\"", SiteFixture.Text(site.Post(client, "/talnovio/List/EditingInline_Read", "listId", listId)));
         }
     }
 }

@@ -16,10 +16,6 @@ namespace Jalnorel.Tests
             this.site = site;
         }
 
-        private string Get(HttpClient client, string path)
-        {
-            return WebUtility.HtmlDecode(client.GetAsync(site.Url(path)).Result.Content.ReadAsStringAsync().Result);
-        }
 
         private HttpStatusCode Status(string path)
         {
@@ -41,18 +37,18 @@ namespace Jalnorel.Tests
             var parent = Save(client, "Kurumsal", "kurumsal", "");
             var child = Save(client, "İletişim", "iletisim", parent.ToString());
 
-            Assert.Contains("/tr/kurumsal/iletisim", Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=" + parent));
+            Assert.Contains("/tr/kurumsal/iletisim", site.Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=" + parent));
             Assert.Equal(HttpStatusCode.OK, Status("/tr/kurumsal/iletisim"));
-            Assert.Contains("<h1>İletişim</h1>", Get(site.Client(), "/tr/kurumsal/iletisim"));
+            Assert.Contains("<h1>İletişim</h1>", site.Get(site.Client(), "/tr/kurumsal/iletisim"));
             Assert.Contains("Page silerken bir hata oluştu.", site.Post(client, "/talnovio/Page/Delete/" + parent).Content.ReadAsStringAsync().Result);
 
             site.Post(client, "/talnovio/Page/SaveNode?id=" + child, "reportsTo", "0", "order", "2");
-            Assert.DoesNotContain("iletisim", Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=" + parent));
+            Assert.DoesNotContain("iletisim", site.Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=" + parent));
             Assert.Equal(HttpStatusCode.OK, Status("/tr/iletisim"));
             Assert.Equal(HttpStatusCode.NotFound, Status("/tr/kurumsal/iletisim"));
 
             Assert.Contains("\"Status\":true", site.Post(client, "/talnovio/Page/Delete/" + child).Content.ReadAsStringAsync().Result);
-            Assert.DoesNotContain("iletisim", Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=0"));
+            Assert.DoesNotContain("iletisim", site.Get(client, "/talnovio/Page/GetTreeList?siteLanguageId=1&nullableId=0"));
             Assert.Equal(HttpStatusCode.NotFound, Status("/tr/iletisim"));
         }
 

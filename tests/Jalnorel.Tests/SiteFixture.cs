@@ -80,6 +80,17 @@ namespace Jalnorel.Tests
             return new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false });
         }
 
+        /// <summary>The answer's body, HTML entities decoded.</summary>
+        public static string Text(HttpResponseMessage response)
+        {
+            return WebUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
+        }
+
+        public string Get(HttpClient client, string path)
+        {
+            return Text(client.GetAsync(Url(path)).Result);
+        }
+
         public HttpResponseMessage Post(HttpClient client, string path, params string[] fields)
         {
             var values = new List<KeyValuePair<string, string>>();
