@@ -1,6 +1,6 @@
 // Stand-in for Kendo.Mvc (Telerik UI for ASP.NET MVC, commercial, not served by any registry here).
 // Only what the controllers call: the [DataSourceRequest] binder, which reads the request fields that Kendo's
-// data source posts (page, pageSize, sort "Member-asc~Member-desc", filter "Member~eq~'value'~and~…"),
+// data source posts as the admin's grids send them (page, pageSize, sort "Member-asc", filter "Member~eq~'value'~and~…"),
 // the filter and sort descriptors, DataSourceResult, ToDataSourceResult (filter, sort and page over a list
 // or a DataTable), ModelState's ToDataSourceResult and TreeViewItem.
 using System;
@@ -22,37 +22,13 @@ namespace Kendo.Mvc
 
     public interface IFilterDescriptor
     {
-        bool Matches(Func<string, object> member);
     }
 
+    /// <summary>A filter on one member; the grids filter by equality.</summary>
     public class FilterDescriptor : IFilterDescriptor
     {
         public string Member { get; set; }
-        public string Operator { get; set; }
         public object Value { get; set; }
-
-        public bool Matches(Func<string, object> member)
-        {
-            var actual = member(Member);
-            if (Operator == "isnull") return actual == null;
-            if (Operator == "isnotnull") return actual != null;
-            var comparison = Compare(actual, Value);
-            var text = Convert.ToString(actual, CultureInfo.InvariantCulture) ?? string.Empty;
-            var wanted = Convert.ToString(Value, CultureInfo.InvariantCulture) ?? string.Empty;
-            switch (Operator)
-            {
-                case "neq": return comparison != 0;
-                case "lt": return comparison < 0;
-                case "lte": return comparison <= 0;
-                case "gt": return comparison > 0;
-                case "gte": return comparison >= 0;
-                case "contains": return text.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0;
-                case "doesnotcontain": return text.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) < 0;
-                case "startswith": return text.StartsWith(wanted, StringComparison.OrdinalIgnoreCase);
-                case "endswith": return text.EndsWith(wanted, StringComparison.OrdinalIgnoreCase);
-                default: return comparison == 0;
-            }
-        }
 
         internal static int Compare(object actual, object wanted)
         {
@@ -80,13 +56,7 @@ namespace Kendo.Mvc
             FilterDescriptors = new List<IFilterDescriptor>();
         }
 
-        public bool IsOr { get; set; }
         public IList<IFilterDescriptor> FilterDescriptors { get; private set; }
-
-        public bool Matches(Func<string, object> member)
-        {
-            return IsOr ? FilterDescriptors.Any(f => f.Matches(member)) : FilterDescriptors.All(f => f.Matches(member));
-        }
     }
 
     public class SortDescriptor
@@ -157,58 +127,25 @@ namespace Kendo.Mvc.UI
                     SortDirection = dash >= 0 && sort.Substring(dash + 1) == "desc" ? ListSortDirection.Descending : ListSortDirection.Ascending
                 });
             }
-            var filter = field("filter");
-            if (!string.IsNullOrEmpty(filter))
-            {
-                var parsed = ParseFilter(filter);
-                var composite = parsed as CompositeFilterDescriptor;
-                if (composite != null && !composite.IsOr)
-                    foreach (var descriptor in composite.FilterDescriptors) request.Filters.Add(descriptor);
-                else
-                    request.Filters.Add(parsed);
-            }
+            foreach (var descriptor in ParseFilter(field("filter") ?? string.Empty)) request.Filters.Add(descriptor);
             return request;
         }
 
-        /// <summary>Parses Kendo's filter text: "a~eq~'x'~and~(b~gt~2~or~c~contains~'y')".</summary>
-        public static IFilterDescriptor ParseFilter(string text)
+        /// <summary>Parses Kendo's filter text: "a~eq~'x'~and~b~eq~2".</summary>
+        private static IEnumerable<FilterDescriptor> ParseFilter(string text)
         {
-            text = text.Trim();
-            var parts = new List<string>();
-            var operators = new List<string>();
-            int depth = 0, start = 0;
             bool quoted = false;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0, start = 0; i <= text.Length && text.Length > 0; i++)
             {
-                var c = text[i];
-                if (c == '\'') quoted = !quoted;
-                else if (!quoted && c == '(') depth++;
-                else if (!quoted && c == ')') depth--;
-                else if (!quoted && depth == 0 && c == '~')
+                if (i < text.Length && text[i] == '\'') quoted = !quoted;
+                else if (i == text.Length || !quoted && string.CompareOrdinal(text, i, "~and~", 0, 5) == 0)
                 {
-                    foreach (var op in new[] { "~and~", "~or~" })
-                    {
-                        if (string.CompareOrdinal(text, i, op, 0, op.Length) == 0)
-                        {
-                            parts.Add(text.Substring(start, i - start));
-                            operators.Add(op);
-                            start = i + op.Length;
-                            i = start - 1;
-                            break;
-                        }
-                    }
+                    var pieces = text.Substring(start, i - start).Split(new[] { '~' }, 3);
+                    yield return new FilterDescriptor { Member = pieces[0], Value = pieces.Length > 2 ? ParseValue(pieces[2]) : null };
+                    start = i + 5;
+                    i += 4;
                 }
             }
-            parts.Add(text.Substring(start));
-            if (parts.Count == 1)
-            {
-                if (text.StartsWith("(") && text.EndsWith(")")) return ParseFilter(text.Substring(1, text.Length - 2));
-                var pieces = text.Split(new[] { '~' }, 3);
-                return new FilterDescriptor { Member = pieces[0], Operator = pieces.Length > 1 ? pieces[1] : "eq", Value = pieces.Length > 2 ? ParseValue(pieces[2]) : null };
-            }
-            var composite = new CompositeFilterDescriptor { IsOr = operators.All(o => o == "~or~") };
-            foreach (var part in parts) composite.FilterDescriptors.Add(ParseFilter(part));
-            return composite;
         }
 
         private static object ParseValue(string value)
@@ -216,8 +153,6 @@ namespace Kendo.Mvc.UI
             double number;
             if (value.StartsWith("'") && value.EndsWith("'") && value.Length >= 2) return value.Substring(1, value.Length - 2).Replace("''", "'");
             if (value.StartsWith("datetime'")) return DateTime.Parse(value.Substring(9).TrimEnd('\''), CultureInfo.InvariantCulture);
-            if (value == "true" || value == "false") return value == "true";
-            if (value == "null") return null;
             if (double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number)) return number;
             return value;
         }
@@ -261,7 +196,7 @@ namespace Kendo.Mvc.Extensions
 
         private static DataSourceResult Apply(List<object> items, DataSourceRequest request, Func<object, string, object> member)
         {
-            IEnumerable<object> query = items.Where(item => request.Filters.All(f => f.Matches(name => member(item, name))));
+            IEnumerable<object> query = items.Where(item => request.Filters.OfType<FilterDescriptor>().All(f => FilterDescriptor.Compare(member(item, f.Member), f.Value) == 0));
             IOrderedEnumerable<object> sorted = null;
             foreach (var sort in request.Sorts)
             {

@@ -30,10 +30,6 @@ namespace Jalnorel.UI.Framework.Helper
                 var descriptor = filter as FilterDescriptor;
                 if (descriptor != null && string.Equals(descriptor.Member, member, StringComparison.OrdinalIgnoreCase))
                     return descriptor.Value == null ? null : Convert.ToString(descriptor.Value, System.Globalization.CultureInfo.InvariantCulture);
-                var composite = filter as CompositeFilterDescriptor;
-                var value = composite == null ? null : GetFilterValue(composite.FilterDescriptors, member);
-                if (value != null)
-                    return value;
             }
             return null;
         }
