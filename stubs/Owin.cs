@@ -117,24 +117,11 @@ namespace Microsoft.Owin.Security.Infrastructure
 
 namespace Microsoft.Owin.Security.OAuth
 {
-    public interface IOAuthAuthorizationServerProvider
+    /// <summary>What the token endpoint asks of a provider: whether the client may ask, and whether the user's credentials grant.</summary>
+    public abstract class OAuthAuthorizationServerProvider
     {
-        void ValidateClientAuthentication(OAuthValidateClientAuthenticationContext context);
-        void GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context);
-    }
-
-    /// <summary>Validates no client and grants nothing; a provider overrides what it allows.</summary>
-    public class OAuthAuthorizationServerProvider : IOAuthAuthorizationServerProvider
-    {
-        public virtual void ValidateClientAuthentication(OAuthValidateClientAuthenticationContext context)
-        {
-            context.SetError("invalid_client");
-        }
-
-        public virtual void GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
-        {
-            context.SetError("unsupported_grant_type");
-        }
+        public abstract void ValidateClientAuthentication(OAuthValidateClientAuthenticationContext context);
+        public abstract void GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context);
     }
 
     public abstract class OAuthContext
@@ -181,7 +168,7 @@ namespace Microsoft.Owin.Security.OAuth
         public bool AllowInsecureHttp { get; set; }
         public PathString TokenEndpointPath { get; set; }
         public TimeSpan AccessTokenExpireTimeSpan { get; set; }
-        public IOAuthAuthorizationServerProvider Provider { get; set; }
+        public OAuthAuthorizationServerProvider Provider { get; set; }
         public IAuthenticationTokenProvider RefreshTokenProvider { get; set; }
     }
 }

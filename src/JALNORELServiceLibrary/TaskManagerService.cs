@@ -55,16 +55,15 @@ namespace JALNORELServiceLibrary
         /// <summary>Opens the item's task at the list's first step, or points its open task at the item's current version.</summary>
         internal static TaskRecord OpenAtFirstStep(int listId, Guid contentId, Guid userId, Guid? assignedTo = null, TaskType taskType = TaskType.ListItem)
         {
-            var bundle = Database.Scalar("SELECT LiveBundleGuid FROM Content WHERE ContentId = @p0", contentId);
+            var bundle = Database.Scalar("SELECT LiveBundleGuid FROM Content WHERE ContentId = @p0", contentId) as string;
             var task = OpenTask(contentId);
             var first = Steps(listId).FirstOrDefault();
             if (task != null)
                 Database.Execute("UPDATE Task SET BundleGuid = @p0, IsRejected = 0, UpdateDate = @p1 WHERE Id = @p2", bundle, DateTime.Now, task.Id);
             else if (first != null)
             {
-                task = new TaskRecord { Id = Guid.NewGuid(), ListId = listId, ContentId = contentId, ListWorkflowId = first.Id, RoleId = first.RoleId, AssignedTo = assignedTo, TaskType = taskType, CreatedBy = userId, CreateDate = DateTime.Now };
+                task = new TaskRecord { Id = Guid.NewGuid(), ListId = listId, ContentId = contentId, BundleGuid = bundle, ListWorkflowId = first.Id, RoleId = first.RoleId, AssignedTo = assignedTo, TaskType = taskType, CreatedBy = userId, CreateDate = DateTime.Now };
                 Database.Insert("Task", task, "none");
-                Database.Execute("UPDATE Task SET BundleGuid = @p0 WHERE Id = @p1", bundle, task.Id);
                 Database.Execute("UPDATE Content SET TaskId = @p0 WHERE ContentId = @p1", task.Id, contentId);
             }
             return task == null ? null : OpenTask(contentId);
