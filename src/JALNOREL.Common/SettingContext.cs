@@ -6,7 +6,7 @@ using JALNORELServiceLibrary;
 namespace JALNOREL.Common
 {
     /// <summary>
-    /// Sitenin ayarları: kaydedilmiş ayar satırından okunur, bir istek boyunca saklanır.
+    /// The site's settings: read from the saved settings row, kept for one request.
     /// </summary>
     public class SettingContext
     {

@@ -38,7 +38,7 @@ namespace JALNORELServiceLibrary
 
         private static List<ListWorkflowViewModel> Steps(int listId)
         {
-            return Database.Query<ListWorkflowViewModel>("SELECT * FROM ListWorkflow WHERE ListId = @p0 ORDER BY [Order], Id", listId);
+            return ServiceHelper<IWorkflowManagerService>.Use(s => s.GetListWorkflowsByListId(listId));
         }
 
         internal static TaskRecord OpenTask(Guid contentId)

@@ -30,8 +30,7 @@ namespace Jalnorel.Tests
             var listId = ListTests.CreateList(site, client, "Ürün grupları", "ProductGroup");
             var titleId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", listId).ToString();
             foreach (var title in new[] { "Kitap", "Defter" })
-                site.Post(client, "/talnovio/ListItem/New/" + listId + "?siteLanguageId=" + ListItemTests.Turkish,
-                    "SiteLanguageId", ListItemTests.Turkish, "ContentId", "", "Field" + titleId, title, "btnAction", "Yayınla");
+                ListItemTests.New(site, client, listId, "Yayınla", "Field" + titleId, title);
             var contentId = (string)Database.Scalar("SELECT ContentId FROM ProductGroup WHERE Title = 'Defter'");
 
             foreach (var type in new[] { "insert", "update", "delete", "select", "selectwithotfilter" })

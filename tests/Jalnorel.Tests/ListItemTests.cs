@@ -32,13 +32,14 @@ namespace Jalnorel.Tests
             return Tuple.Create(listId, column("Day"), column("Title"));
         }
 
-        private HttpResponseMessage New(HttpClient client, int listId, string button, params string[] fields)
+        /// <summary>Posts a new item in Turkish through ListItem/New with the button.</summary>
+        internal static HttpResponseMessage New(SiteFixture site, HttpClient client, int listId, string button, params string[] fields)
         {
             return site.Post(client, "/talnovio/ListItem/New/" + listId + "?siteLanguageId=" + Turkish,
                 new[] { "SiteLanguageId", Turkish, "ContentId", "", "btnAction", button }.Concat(fields).ToArray());
         }
 
-        private static Guid ContentIdOf(HttpResponseMessage redirect)
+        internal static Guid ContentIdOf(HttpResponseMessage redirect)
         {
             return Guid.Parse(Regex.Match(redirect.Headers.Location.OriginalString, "contentId=([0-9a-f-]+)").Groups[1].Value);
         }
@@ -56,7 +57,7 @@ namespace Jalnorel.Tests
             site.Post(admin, "/talnovio/List/EditingInlineCreate?baseListId=" + list.Item1, "RoleId", editorRole.ToString(), "AllowChange", "true");
             site.Post(admin, "/talnovio/List/ListWorkflowEditing?baseListId=" + list.Item1, "Id", "0", "RoleId", editorRole.ToString(), "Title", "Editör onayı", "Order", "1");
 
-            var contentId = ContentIdOf(New(admin, list.Item1, "Kaydet", "Field" + list.Item3, "İlk yazı", "Field" + list.Item2, "2026-12-01"));
+            var contentId = ContentIdOf(New(site, admin, list.Item1, "Kaydet", "Field" + list.Item3, "İlk yazı", "Field" + list.Item2, "2026-12-01"));
             var edit = "/talnovio/ListItem/Edit/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish;
             var fields = new[] { "Field" + list.Item3, "İlk yazı", "Field" + list.Item2, "2026-12-01", "btnAction", "Onayla" };
             Func<string> live = () => SiteFixture.Text(site.Post(admin, "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1", "page", "1", "pageSize", "10"));
@@ -74,7 +75,7 @@ namespace Jalnorel.Tests
         {
             var client = site.SignIn();
             var list = ListWithDate(client, "Note");
-            var page = SiteFixture.Text(New(client, list.Item1, "Kaydet", "Field" + list.Item2, "not a date"));
+            var page = SiteFixture.Text(New(site, client, list.Item1, "Kaydet", "Field" + list.Item2, "not a date"));
             Assert.Contains("Başlık alanı zorunludur.", page);
             Assert.Contains("Tarih alanının değeri geçersiz.", page);
             Assert.Equal(0L, Database.Scalar("SELECT COUNT(*) FROM NoteHistory"));
@@ -86,7 +87,7 @@ namespace Jalnorel.Tests
             var client = site.SignIn();
             var list = ListWithDate(client, "Event");
             foreach (var item in new[] { "Konser|2026-01-10", "Konferans|2026-03-05", "Sergi|2026-02-01" })
-                Assert.Contains("İşlem başarılı", SiteFixture.Text(New(client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1])));
+                Assert.Contains("İşlem başarılı", SiteFixture.Text(New(site, client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1])));
             var read = "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1";
 
             var filtered = SiteFixture.Text(site.Post(client, read, "page", "1", "pageSize", "10", "sort", "Field_" + list.Item2 + "-desc",

@@ -37,12 +37,8 @@ namespace Jalnorel.Tests
             var before = Summary(client);
             var listId = ListTests.CreateList(site, client, "Duyurular", "Notice");
             var titleId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", listId).ToString();
-            var contentIds = new[] { "Tatil duyurusu", "Toplantı duyurusu" }.Select(title =>
-            {
-                var response = site.Post(client, "/talnovio/ListItem/New/" + listId + "?siteLanguageId=" + ListItemTests.Turkish,
-                    "SiteLanguageId", ListItemTests.Turkish, "ContentId", "", "Field" + titleId, title, "btnAction", "Kaydet");
-                return Regex.Match(response.Headers.Location.OriginalString, "contentId=([0-9a-f-]+)").Groups[1].Value;
-            }).ToArray();
+            var contentIds = new[] { "Tatil duyurusu", "Toplantı duyurusu" }
+                .Select(title => ListItemTests.ContentIdOf(ListItemTests.New(site, client, listId, "Kaydet", "Field" + titleId, title))).ToArray();
 
             var after = Summary(client);
             Assert.Equal(new[] { before[0], before[1] + 2, before[2] + 2 }, after);

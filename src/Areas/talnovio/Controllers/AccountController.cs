@@ -29,7 +29,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
 
             var account = new Account();
-            var result = account.GetCurrentUserAccount(userName ?? string.Empty, password ?? string.Empty);
+            var result = account.GetCurrentUserAccount(userName, password);
             var signedIn = Session["Account"] as AccountViewModel;
             if (result != LoginResult.Success || signedIn == null || signedIn.User == null)
             {
