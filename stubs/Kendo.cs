@@ -177,7 +177,7 @@ namespace Kendo.Mvc.Extensions
         public static DataSourceResult ToDataSourceResult(this IEnumerable enumerable, DataSourceRequest request, ModelStateDictionary modelState)
         {
             var result = enumerable.ToDataSourceResult(request);
-            if (!modelState.IsValid) result.Errors = modelState.ToDataSourceResult();
+            if (!modelState.IsValid) result.Errors = ((DataSourceResult)modelState.ToDataSourceResult()).Errors;
             return result;
         }
 
@@ -218,7 +218,7 @@ namespace Kendo.Mvc.Extensions
     {
         public static object ToDataSourceResult(this ModelStateDictionary modelState)
         {
-            return new
+            return new DataSourceResult
             {
                 Errors = modelState.Where(m => m.Value.Errors.Count > 0)
                     .ToDictionary(m => m.Key, m => new { errors = m.Value.Errors.Select(e => e.ErrorMessage).ToArray() })

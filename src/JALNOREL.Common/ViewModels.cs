@@ -420,7 +420,7 @@ namespace JALNOREL.Common.Models.ViewModels
         public int Order { get; set; }
         public int? OutputCacheDuration { get; set; }
         public bool IsOutputCacheParametrized { get; set; }
-        public List<PagePluginPropertyViewModel> PluginProperties { get; set; }
+        public List<PagePluginPropertyViewModel> PluginProperties { get; set; } = new List<PagePluginPropertyViewModel>();
     }
 
     public class PagePluginPropertyViewModel

@@ -75,7 +75,7 @@ namespace JALNORELServiceLibrary
                 case 19:
                     if (!decimal.TryParse(normalized.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out number))
                         return false;
-                    normalized = number.ToString("N" + column.DecimalDigitCount, CultureInfo.InvariantCulture);
+                    normalized = number.ToString("F" + column.DecimalDigitCount, CultureInfo.InvariantCulture);
                     return true;
                 case 3:
                     int integer;
@@ -96,7 +96,14 @@ namespace JALNORELServiceLibrary
             {
                 string value;
                 var file = files == null ? null : files["Field" + column.Id];
-                if (column.Type == 26 && file != null && file.ContentLength > 0)
+                if (column.IsHidden || column.IsReadOnly)
+                {
+                    if (previous != null)
+                        value = previous[column.FieldName] is DBNull ? null : Convert.ToString(previous[column.FieldName], CultureInfo.InvariantCulture);
+                    else
+                        TryNormalize(column, string.IsNullOrEmpty(column.DefaultInsertValue) ? column.DefaultValue : column.DefaultInsertValue, out value);
+                }
+                else if (column.Type == 26 && file != null && file.ContentLength > 0)
                 {
                     var data = new byte[file.ContentLength];
                     file.InputStream.Read(data, 0, data.Length);
@@ -188,16 +195,15 @@ namespace JALNORELServiceLibrary
         /// <summary>Saves the version, then moves its task to the next workflow step, or publishes it after the last one.</summary>
         public UpdateResult ApproveListItem(ListViewModel list, Guid contentId, Guid siteLanguageId, NameValueCollection fieldValues, UserViewModel user, HttpFileCollectionBase files)
         {
+            var task = TaskManagerService.OpenTask(contentId);
+            var step = task != null ? task.RoleId : TaskManagerService.Steps(list.Id).Select(s => (Guid?)s.RoleId).FirstOrDefault();
+            if (step.HasValue && !TaskManagerService.RolesOf(user.Id).Contains(step.Value))
+                return new UpdateResult { ResultType = ResultType.Failed, Alerts = { new Alert { Message = "Bu iş akışı adımını onaylama yetkiniz yok." } } };
             var result = SaveAndOpenTask(list, contentId, siteLanguageId, fieldValues, user.Id, files);
             if (result.ResultType != ResultType.Success)
                 return result;
-            var task = TaskManagerService.OpenTask(contentId);
-            if (task != null && !TaskManagerService.RolesOf(user.Id).Contains(task.RoleId))
-            {
-                result.ResultType = ResultType.Failed;
-                result.Alerts.Add(new Alert { Message = "Bu iş akışı adımını onaylama yetkiniz yok." });
-            }
-            else if (task == null || !TaskManagerService.MoveToNextStep(task))
+            task = TaskManagerService.OpenTask(contentId);
+            if (task == null || !TaskManagerService.MoveToNextStep(task))
                 Publish(list, contentId);
             return result;
         }
@@ -236,6 +242,7 @@ namespace JALNORELServiceLibrary
                 return new UpdateResult { ResultType = ResultType.Failed, Alerts = { new Alert { Message = "Kayıt bulunamadı." } } };
             var bundle = Guid.NewGuid().ToString();
             CopyOtherLanguages(list, content.LiveBundleGuid, bundle, language.ContentId);
+            Database.Execute("DELETE FROM [" + list.TableName + "] WHERE ContentId = @p0 AND SiteLanguageId = @p1", contentId, language.ContentId);
             Database.Execute("UPDATE Content SET LiveBundleGuid = @p0, IsLive = 0, UpdateDate = @p1 WHERE ContentId = @p2", bundle, DateTime.Now, contentId);
             Database.Execute("UPDATE Task SET BundleGuid = @p0 WHERE ContentId = @p1 AND IsTerminated = 0", bundle, contentId);
             return new UpdateResult { ResultType = ResultType.Success };

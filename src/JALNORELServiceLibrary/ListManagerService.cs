@@ -16,9 +16,12 @@ namespace JALNORELServiceLibrary
     {
         private static readonly Regex Identifier = new Regex("^[A-Za-z_][A-Za-z0-9_]*$");
 
+        /// <summary>SQLite's form of SQL Server's NEWID(): the ContentId that a list's row gets when an insert names none.</summary>
+        private const string NewGuid = "lower(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(2)) || '-' || hex(randomblob(6)))";
+
         public static string SqlType(int dataType)
         {
-            return dataType == 3 || dataType == 21 ? "INTEGER" : "TEXT";
+            return dataType == 3 || dataType == 21 ? "INTEGER" : dataType == 19 ? "REAL" : "TEXT";
         }
 
         private static void CheckIdentifier(string name, string what)
@@ -54,7 +57,7 @@ namespace JALNORELServiceLibrary
             if (Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM sqlite_master WHERE name = @p0 COLLATE NOCASE OR name = @p1 COLLATE NOCASE", list.TableName, list.TableName + "History")) > 0)
                 throw new ArgumentException("Bu tablo adı zaten kullanılıyor: " + list.TableName);
             foreach (var table in new[] { list.TableName, list.TableName + "History" })
-                Database.Execute("CREATE TABLE [" + table + "] (Id INTEGER PRIMARY KEY AUTOINCREMENT, ContentId TEXT NOT NULL, SiteLanguageId TEXT NOT NULL, BundleGuid TEXT, Title TEXT, CreatedBy TEXT, CreateDate TEXT)");
+                Database.Execute("CREATE TABLE [" + table + "] (Id INTEGER PRIMARY KEY AUTOINCREMENT, ContentId TEXT NOT NULL DEFAULT (" + NewGuid + "), SiteLanguageId TEXT, BundleGuid TEXT, Title TEXT, CreatedBy TEXT, CreateDate TEXT)");
             var listId = Database.Insert("List", list);
             var system = new[] { new { Field = "Id", Title = "Id", Type = 3 }, new { Field = "ContentId", Title = "ContentId", Type = 1 }, new { Field = "Title", Title = "Başlık", Type = 1 } };
             for (int i = 0; i < system.Length; i++)
@@ -104,6 +107,7 @@ namespace JALNORELServiceLibrary
                 {
                     if (saved.IsSystem && saved.FieldName != column.FieldName)
                         throw new ArgumentException("Sistem alanının adı değiştirilemez: " + saved.FieldName);
+                    column.IsSystem = saved.IsSystem;
                     Database.Update("ListColumn", column);
                     if (saved.FieldName != column.FieldName)
                         foreach (var table in new[] { list.TableName, list.TableName + "History" })

@@ -36,7 +36,7 @@ namespace JALNORELServiceLibrary
             return Database.Query<UserRoleViewModel>("SELECT RoleId FROM UserRole WHERE UserId = @p0", userId).Select(r => r.RoleId).ToList();
         }
 
-        private static List<ListWorkflowViewModel> Steps(int listId)
+        internal static List<ListWorkflowViewModel> Steps(int listId)
         {
             return ServiceHelper<IWorkflowManagerService>.Use(s => s.GetListWorkflowsByListId(listId));
         }

@@ -21,15 +21,16 @@ namespace Jalnorel.Tests
         }
 
 
-        /// <summary>A list with a date column (its id is the second value) and its Title column's id.</summary>
-        private Tuple<int, int, int> ListWithDate(HttpClient client, string tableName)
+        /// <summary>A list with a date column (its id is the second value), its Title column's id and a decimal column's id.</summary>
+        private Tuple<int, int, int, int> ListWithDate(HttpClient client, string tableName)
         {
             var listId = ListTests.CreateList(site, client, tableName, tableName);
             client.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + listId)).Wait();
             site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", listId.ToString(), "Title", "Tarih", "FieldName", "Day", "Type", "9", "IsGrid", "true");
+            site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", listId.ToString(), "Title", "Fiyat", "FieldName", "Price", "Type", "19", "IsGrid", "true", "DecimalDigitCount", "2");
             site.Post(client, "/talnovio/List/ListColumnInfo?listId=" + listId);
             Func<string, int> column = name => Convert.ToInt32(Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = @p1", listId, name));
-            return Tuple.Create(listId, column("Day"), column("Title"));
+            return Tuple.Create(listId, column("Day"), column("Title"), column("Price"));
         }
 
         /// <summary>Posts a new item in Turkish through ListItem/New with the button.</summary>
@@ -64,7 +65,9 @@ namespace Jalnorel.Tests
 
             site.Post(admin, edit, fields);
             Assert.DoesNotContain("İlk yazı", live());
+            var versions = Database.Scalar("SELECT COUNT(*) FROM ArticleHistory");
             Assert.Contains("Bu iş akışı adımını onaylama yetkiniz yok.", SiteFixture.Text(site.Post(admin, edit, fields)));
+            Assert.Equal(versions, Database.Scalar("SELECT COUNT(*) FROM ArticleHistory"));
             Assert.Contains("İşlem başarılı", SiteFixture.Text(site.Post(site.SignIn("editor", "Editor.1"), edit, fields)));
             Assert.Contains("İlk yazı", live());
             Assert.Equal(1L, Database.Scalar("SELECT COUNT(*) FROM Article WHERE ContentId = @p0", contentId));
@@ -86,9 +89,13 @@ namespace Jalnorel.Tests
         {
             var client = site.SignIn();
             var list = ListWithDate(client, "Event");
-            foreach (var item in new[] { "Konser|2026-01-10", "Konferans|2026-03-05", "Sergi|2026-02-01" })
-                Assert.Contains("İşlem başarılı", SiteFixture.Text(New(site, client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1])));
+            foreach (var item in new[] { "Konser|2026-01-10|1500", "Konferans|2026-03-05|9.5", "Sergi|2026-02-01|100" })
+                Assert.Contains("İşlem başarılı", SiteFixture.Text(New(site, client, list.Item1, "Yayınla", "Field" + list.Item3, item.Split('|')[0], "Field" + list.Item2, item.Split('|')[1], "Field" + list.Item4, item.Split('|')[2])));
             var read = "/talnovio/ListItem/Read?id=" + list.Item1 + "&isLive=1";
+
+            var prices = SiteFixture.Text(site.Post(client, read, "page", "1", "pageSize", "10", "sort", "Field_" + list.Item4 + "-asc", "filter", "FilterMin" + list.Item4 + "~eq~10"));
+            Assert.Contains("\"Total\":2", prices);
+            Assert.True(prices.IndexOf("Sergi") < prices.IndexOf("Konser"));
 
             var filtered = SiteFixture.Text(site.Post(client, read, "page", "1", "pageSize", "10", "sort", "Field_" + list.Item2 + "-desc",
                 "filter", "Filter" + list.Item3 + "~eq~'Kon'~and~FilterMin" + list.Item2 + "~eq~datetime'2026-02-01'"));
@@ -108,6 +115,9 @@ namespace Jalnorel.Tests
             var earlier = site.Get(client, "/talnovio/ListItem/View/" + list.Item1 + "?contentId=" + contentId + "&siteLanguageId=" + Turkish + "&bundleGuid=" + oldBundle);
             Assert.Contains("value=\"Sergi\"", earlier);
             Assert.Contains("value=\"2026-02-01\"", earlier);
+
+            site.Post(client, "/talnovio/ListItem/DeleteSiteLanguage?listId=" + list.Item1, "contentId", contentId, "siteLanguageId", "1");
+            Assert.Equal(0L, Database.Scalar("SELECT COUNT(*) FROM Event WHERE ContentId = @p0", contentId));
         }
 
         [Fact]

@@ -51,6 +51,16 @@ namespace Jalnorel.Tests
             Assert.Contains("Bu tablo adı zaten kullanılıyor", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Etiket", "TableName", "tag", "Type", "1")));
             Assert.Contains("yalnızca harf, rakam ve _", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "X", "TableName", "x; DROP TABLE List", "Type", "1")));
             Assert.Contains("Field name alanı boş geçilemez", SiteFixture.Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", "1", "Title", "T", "FieldName", "", "Type", "1")));
+
+            var tagId = (long)Database.Scalar("SELECT Id FROM List WHERE TableName = 'Tag'");
+            var titleId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", tagId).ToString();
+            client.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + tagId)).Wait();
+            foreach (var fieldName in new[] { "Title", "Heading" })
+            {
+                site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", titleId, "ListId", tagId.ToString(), "Title", "Etiket adı", "FieldName", fieldName, "Type", "1");
+                site.Post(client, "/talnovio/List/ListColumnInfo?listId=" + tagId);
+            }
+            Assert.Equal("Title", Database.Scalar("SELECT FieldName FROM ListColumn WHERE Id = @p0", titleId));
         }
 
         [Fact]

@@ -221,7 +221,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     value = dateTime.ToString("yyyyMMdd");
                     break;
                 case 19:
-                    value = ((double)filter.Value).ToString("N" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture);
+                    value = ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture);
                     break;
                 case 22:
                     var dateTime2 = (DateTime)filter.Value;

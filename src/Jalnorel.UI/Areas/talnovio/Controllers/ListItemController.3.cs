@@ -29,7 +29,11 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             var returnModel = PopulateListItemInsertViewModel(id, true);
 
             if (this.ViewBag.ContentId == null)
+            {
+                foreach (var column in returnModel.ListColumns)
+                    returnModel.FieldValues.Add("Field" + column.Id, column.DefaultValue);
                 return this.View(returnModel);
+            }
 
             dynamic lastListItemVersion = ServiceHelper<IListManagerService>.Use<object>(s => s.GetLastListItemVersionByListIdContentId(id, this.ViewBag.ContentId));
             if (lastListItemVersion.Rows.Count <= 0) return this.View(returnModel);

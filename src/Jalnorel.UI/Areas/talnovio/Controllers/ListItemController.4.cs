@@ -124,7 +124,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 {
                     // Dosya alanındaki dosyayı silme
                     if (fieldvalues[column.FieldName] == "remove")
-                        model.FieldValues[column.FieldName] = null;
+                        model.FieldValues["Field" + column.Id] = null;
                     else
                         model.FieldValues["Field" + column.Id] = newFieldValues[column.FieldName];
                 }

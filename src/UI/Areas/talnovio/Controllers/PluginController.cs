@@ -234,7 +234,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         [HttpGet]
         public ActionResult Recycle()
         {
-            HttpRuntime.UnloadAppDomain();
+            // Under Mono's FastCGI host an unload started inside the request races the answer: start it once the answer is sent.
+            System.Threading.Tasks.Task.Delay(1000).ContinueWith(t => HttpRuntime.UnloadAppDomain());
             return RedirectToAction("Index", "Plugin");
         }
 

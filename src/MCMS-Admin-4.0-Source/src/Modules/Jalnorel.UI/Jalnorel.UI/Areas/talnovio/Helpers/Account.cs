@@ -425,7 +425,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                     }
 
                 }
-                catch (DirectoryServicesCOMException c)
+                catch (Exception c)
                 {
                     MLogBinding(c.Message, "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref returnString, (int)LoginResult.Script), true));
                 }
@@ -509,7 +509,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
             {
                 return DirectoryEntry.Exists(DomainPath) == false ? null : new DirectoryEntry(DomainPath, UserName, Password);
             }
-            catch (System.Runtime.InteropServices.COMException)
+            catch (Exception)
             {
                 LoginResult tmpReturnString = LoginResult.LDAPServerDoesNotExist;
 
