@@ -51,11 +51,6 @@ namespace Kendo.Mvc
 
     public class CompositeFilterDescriptor : IFilterDescriptor
     {
-        public CompositeFilterDescriptor()
-        {
-            FilterDescriptors = new List<IFilterDescriptor>();
-        }
-
         public IList<IFilterDescriptor> FilterDescriptors { get; private set; }
     }
 

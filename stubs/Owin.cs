@@ -138,7 +138,6 @@ namespace Microsoft.Owin.Security.OAuth
 
     public class OAuthValidateClientAuthenticationContext : OAuthContext
     {
-        public string ClientId { get; set; }
         public bool IsValidated { get; private set; }
 
         public void Validated()
@@ -216,7 +215,7 @@ namespace Microsoft.Owin.Host.SystemWeb
             if (!string.Equals(context.Request.Path, server.TokenEndpointPath.Value, StringComparison.OrdinalIgnoreCase) || context.Request.HttpMethod != "POST")
                 return;
             var form = context.Request.Form;
-            var client = new OAuthValidateClientAuthenticationContext { ClientId = form["client_id"] };
+            var client = new OAuthValidateClientAuthenticationContext();
             server.Provider.ValidateClientAuthentication(client);
             if (!client.IsValidated)
             {

@@ -7,7 +7,6 @@ namespace JALNOREL.Common.Runtime.Dependency
 {
     public enum ComponentLifeStyle
     {
-        Transient,
         Singleton
     }
 
@@ -46,8 +45,6 @@ namespace JALNOREL.Common.Runtime.Dependency
                 KeyValuePair<Type, DependencyAttribute> registration;
                 if (!registrations.TryGetValue(typeof(T), out registration))
                     throw new InvalidOperationException("No implementation is registered for " + typeof(T).FullName + ".");
-                if (registration.Value.LifeStyle != ComponentLifeStyle.Singleton)
-                    return (T)Activator.CreateInstance(registration.Key);
                 object instance;
                 if (!Singletons.TryGetValue(typeof(T), out instance))
                     Singletons[typeof(T)] = instance = Activator.CreateInstance(registration.Key);

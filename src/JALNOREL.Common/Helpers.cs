@@ -168,7 +168,6 @@ namespace JALNOREL.Common.Plugins
     public class PluginInfo
     {
         public string PluginName { get; set; }
-        public string Version { get; set; }
         public List<PluginPropertyInfo> Properties { get; set; }
     }
 

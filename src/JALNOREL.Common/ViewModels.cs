@@ -28,17 +28,13 @@ namespace JALNOREL.Common.Models.ViewModels
         public string Title { get; set; }
         public string Slug { get; set; }
         public string UserName { get; set; }
-        public string Email { get; set; }
         public bool? IsLDAPUser { get; set; }
-        public bool IsActive { get; set; }
     }
 
     public class UserRoleViewModel
     {
-        public Guid UserId { get; set; }
         public Guid RoleId { get; set; }
         public string RoleSlug { get; set; }
-        public string RoleTitle { get; set; }
     }
 
     public class RoleViewModel
@@ -46,24 +42,19 @@ namespace JALNOREL.Common.Models.ViewModels
         public Guid Id { get; set; }
         public string Title { get; set; }
         public string Slug { get; set; }
-        public bool IsActive { get; set; }
     }
 
     public class SiteViewModel
     {
         public int Id { get; set; }
-        public string Title { get; set; }
-        public string Domain { get; set; }
     }
 
     public class SiteLanguageViewModel
     {
         public int Id { get; set; }
         public Guid ContentId { get; set; }
-        public int SiteId { get; set; }
         public string Title { get; set; }
         public string Slug { get; set; }
-        public bool IsActive { get; set; }
     }
 
     public class SiteMapLastUpdateViewModel
@@ -357,10 +348,7 @@ namespace JALNOREL.Common.Models.ViewModels
     public class ContentViewModel
     {
         public Guid ContentId { get; set; }
-        public int ListId { get; set; }
         public string LiveBundleGuid { get; set; }
-        public bool IsLive { get; set; }
-        public bool IsDeleted { get; set; }
         public Guid? TaskId { get; set; }
     }
 
@@ -414,7 +402,6 @@ namespace JALNOREL.Common.Models.ViewModels
     public class PagePluginViewModel
     {
         public int Id { get; set; }
-        public int PageId { get; set; }
         public string PluginName { get; set; }
         public bool IsVisible { get; set; }
         public int Order { get; set; }

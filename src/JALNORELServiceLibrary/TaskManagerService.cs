@@ -19,10 +19,8 @@ namespace JALNORELServiceLibrary
         public Guid? AssignedTo { get; set; }
         public TaskType TaskType { get; set; }
         public bool IsRejected { get; set; }
-        public bool IsTerminated { get; set; }
         public Guid? CreatedBy { get; set; }
         public DateTime CreateDate { get; set; }
-        public DateTime? UpdateDate { get; set; }
     }
 
     /// <summary>
@@ -122,7 +120,7 @@ namespace JALNORELServiceLibrary
         {
             pageSize = pageSize > 0 ? pageSize : int.MaxValue;
             object[] args = { userId, roleId, isTerminated, taskType, pageSize, (Math.Max(page, 1) - 1) * (long)pageSize };
-            var rows = Database.Table("SELECT t.Id, t.ListId, t.ContentId, t.BundleGuid, l.Title AS ListTitle, l.TableName, w.Title AS StepTitle, r.Title AS RoleTitle, u.Title AS UserTitle, t.TaskType, t.IsTerminated, t.IsRejected, t.CreateDate, t.UpdateDate"
+            var rows = Database.Table("SELECT t.Id, t.ListId, t.ContentId, t.BundleGuid, l.Title AS ListTitle, l.TableName, w.Title AS StepTitle, r.Title AS RoleTitle, u.Title AS UserTitle, t.TaskType, t.IsTerminated, t.IsRejected, t.CreateDate"
                 + Criteria + " ORDER BY t.CreateDate DESC LIMIT @p4 OFFSET @p5", args);
             var tasks = rows.Rows.Cast<System.Data.DataRow>().Select(row => new
             {
@@ -137,8 +135,7 @@ namespace JALNORELServiceLibrary
                 TaskType = ((TaskType)Convert.ToInt32(row["TaskType"])).ToString(),
                 IsTerminated = Convert.ToInt32(row["IsTerminated"]) == 1,
                 IsRejected = Convert.ToInt32(row["IsRejected"]) == 1,
-                CreateDate = row["CreateDate"],
-                UpdateDate = row["UpdateDate"]
+                CreateDate = row["CreateDate"]
             }).ToList();
             return new TaskListViewModel { TaskList = tasks, Total = GetTaskCountByCriteria(userId, roleId, isTerminated, taskType) };
         }

@@ -9,7 +9,7 @@ namespace JALNORELServiceLibrary
     [Dependency(typeof(IUserManagerService), ComponentLifeStyle.Singleton)]
     public class UserManagerService : IUserManagerService
     {
-        private const string UserColumns = "SELECT ContentId AS Id, Title, Slug, UserName, Email, IsLDAPUser, IsActive FROM [User] ";
+        private const string UserColumns = "SELECT ContentId AS Id, Title, Slug, UserName, IsLDAPUser FROM [User] ";
 
         public List<UserViewModel> GetUserByCriteria(bool isActive, string text)
         {
@@ -20,7 +20,7 @@ namespace JALNORELServiceLibrary
         public List<UserRoleViewModel> GetUserRolesByUserId(Guid userId)
         {
             return Database.Query<UserRoleViewModel>(
-                "SELECT ur.UserId, ur.RoleId, r.Slug AS RoleSlug, r.Title AS RoleTitle FROM UserRole ur JOIN Role r ON r.Id = ur.RoleId WHERE ur.UserId = @p0 AND r.IsActive = 1",
+                "SELECT ur.RoleId, r.Slug AS RoleSlug FROM UserRole ur JOIN Role r ON r.Id = ur.RoleId WHERE ur.UserId = @p0 AND r.IsActive = 1",
                 userId);
         }
 
@@ -58,19 +58,19 @@ namespace JALNORELServiceLibrary
     {
         public List<RoleViewModel> GetActiveRoles()
         {
-            return Database.Query<RoleViewModel>("SELECT Id, Title, Slug, IsActive FROM Role WHERE IsActive = 1 ORDER BY Title");
+            return Database.Query<RoleViewModel>("SELECT Id, Title, Slug FROM Role WHERE IsActive = 1 ORDER BY Title");
         }
 
         public RoleViewModel GetRoleById(Guid roleId)
         {
-            return Database.Single<RoleViewModel>("SELECT Id, Title, Slug, IsActive FROM Role WHERE Id = @p0", roleId);
+            return Database.Single<RoleViewModel>("SELECT Id, Title, Slug FROM Role WHERE Id = @p0", roleId);
         }
     }
 
     [Dependency(typeof(ISiteManagerService), ComponentLifeStyle.Singleton)]
     public class SiteManagerService : ISiteManagerService
     {
-        private const string LanguageColumns = "SELECT Id, ContentId, SiteId, Title, Slug, IsActive FROM SiteLanguage ";
+        private const string LanguageColumns = "SELECT Id, ContentId, Title, Slug FROM SiteLanguage ";
 
         public SiteMapLastUpdateViewModel GetSiteMapLastUpdate()
         {
@@ -98,7 +98,7 @@ namespace JALNORELServiceLibrary
 
         public List<SiteViewModel> GetAllSites()
         {
-            return Database.Query<SiteViewModel>("SELECT Id, Title, Domain FROM Site ORDER BY Id");
+            return Database.Query<SiteViewModel>("SELECT Id FROM Site ORDER BY Id");
         }
     }
 

@@ -200,8 +200,6 @@ namespace Mcms.Sdk.Log
         {
             Database.Execute("INSERT INTO Log (TargetResource, EventCode, EventDetails, Type, CreateDate) VALUES (@p0, @p1, @p2, @p3, @p4)",
                 targetResource, eventCode, eventDetails, type, DateTime.Now);
-            if (allowWindowsEventLog)
-                System.Diagnostics.Trace.WriteLine(string.Format("{0}: {1} {2} {3}", type, targetResource, eventCode, eventDetails));
         }
     }
 }

@@ -44,6 +44,11 @@ namespace Jalnorel.Tests
             Assert.Contains("\"RowCount\":1", result);
             Assert.Contains("\"Title\":\"Defter\"", result);
             Assert.Contains("nameValueCollection.Add(\\\"ContentId\\\",\\\"Value\\\");", result);
+
+            var insert = (string)Database.Scalar("SELECT Query FROM DataSource WHERE Title = 'Insert Ürün grupları'");
+            Assert.Contains("\"ResultType\":true", Run(client, insert, "[{\"Name\":\"Title\",\"DefaultValue\":\"Kalem\"}]"));
+            var all = (string)Database.Scalar("SELECT Query FROM DataSource WHERE Title = 'Select Ürün grupları' AND Query NOT LIKE '%Filters%'");
+            Assert.Contains("\"Title\":\"Kalem\"", Run(client, all, "[]"));
         }
 
         [Fact]

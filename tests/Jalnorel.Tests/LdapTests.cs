@@ -67,10 +67,10 @@ namespace Jalnorel.Tests
             return response.StatusCode == HttpStatusCode.Found ? "signed in" : WebUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
         }
 
-        private void Mode(string option)
+        private void Mode(string option, int? port = null)
         {
             site.Post(admin, "/talnovio/Setting/index", "DefaultSiteLanguageId", "1", "UserAuthenticationOption", option, "LdapServer", "127.0.0.1",
-                "LdapServerPort", directory.Port.ToString(), "LdapServerUserName", "cn=admin,dc=jalnorel,dc=local", "LdapServerPassword", "Directory.1");
+                "LdapServerPort", (port ?? directory.Port).ToString(), "LdapServerUserName", "cn=admin,dc=jalnorel,dc=local", "LdapServerPassword", "Directory.1");
         }
 
         [Fact]
@@ -83,6 +83,8 @@ namespace Jalnorel.Tests
                 Assert.Contains("Kullanıcı adınızı ve şifrenizi kontrol edip tekrar deneyiniz.", SignIn("alice", "wrong"));
                 Assert.Contains("Hesap Devre Dışı!", SignIn("bob", "Bob.123"));
                 Assert.Contains("Kullanıcı adı ve şifre boş geçilemez.", SignIn("alice", ""));
+                Mode("2", SiteFixture.FreePort());
+                Assert.Contains("Kullanıcı adınızı ve şifrenizi kontrol edip tekrar deneyiniz.", SignIn("alice", "Alice.123"));
             }
             finally
             {
@@ -93,7 +95,6 @@ namespace Jalnorel.Tests
         [Fact]
         public void In_both_mode_a_local_and_a_directory_account_each_sign_in()
         {
-            Assert.Contains("Hesap Devre Dışı!", SignIn("alice", "Alice.123"));
             Mode("3");
             try
             {

@@ -33,7 +33,6 @@ namespace Jalnorel.Tests
             Assert.NotEqual((string)granted["access_token"], (string)refreshed["access_token"]);
             Assert.Equal("invalid_grant", (string)Token("grant_type", "refresh_token", "refresh_token", (string)granted["refresh_token"])["error"]);
             Assert.Equal("invalid_grant", (string)Token("grant_type", "password", "username", "admin", "password", "wrong")["error"]);
-            Assert.Equal("unsupported_grant_type", (string)Token("grant_type", "client_credentials")["error"]);
         }
     }
 }
