@@ -54,9 +54,9 @@ namespace Jalnorel.Tests
 
             var tagId = (long)Database.Scalar("SELECT Id FROM List WHERE TableName = 'Tag'");
             var titleId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", tagId).ToString();
-            client.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + tagId)).Wait();
             foreach (var fieldName in new[] { "Title", "Heading" })
             {
+                client.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + tagId)).Wait();
                 site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", titleId, "ListId", tagId.ToString(), "Title", "Etiket adı", "FieldName", fieldName, "Type", "1");
                 site.Post(client, "/talnovio/List/ListColumnInfo?listId=" + tagId);
             }
