@@ -19,11 +19,9 @@ namespace JALNOREL.Common.Runtime.Dependency
         public DependencyAttribute(Type serviceType, ComponentLifeStyle lifeStyle)
         {
             ServiceType = serviceType;
-            LifeStyle = lifeStyle;
         }
 
         public Type ServiceType { get; private set; }
-        public ComponentLifeStyle LifeStyle { get; private set; }
         public string Key { get; set; }
     }
 

@@ -60,7 +60,7 @@ namespace Jalnorel.UI.Framework.Services
         /// <summary>The properties that the page plugin's info file declares, with the values the page saved.</summary>
         public List<PagePluginPropertyViewModel> GetProperties(PagePluginViewModel pagePlugin)
         {
-            var saved = pagePlugin.PluginProperties ?? new List<PagePluginPropertyViewModel>();
+            var saved = pagePlugin.PluginProperties;
             var info = Plugins.FirstOrDefault(p => string.Equals(p.PluginName, pagePlugin.PluginName, StringComparison.OrdinalIgnoreCase));
             return (info == null || info.Properties == null ? new List<PluginPropertyInfo>() : info.Properties).Select(declared =>
             {
