@@ -235,7 +235,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public ActionResult Recycle()
         {
             // Under Mono's FastCGI host an unload started inside the request races the answer: start it once the answer is sent.
-            System.Threading.Tasks.Task.Delay(1000).ContinueWith(t => HttpRuntime.UnloadAppDomain());
+            var workerRequest = (HttpWorkerRequest)HttpContext.GetService(typeof(HttpWorkerRequest));
+            workerRequest.SetEndOfSendNotification((request, extraData) => HttpRuntime.UnloadAppDomain(), null);
             return RedirectToAction("Index", "Plugin");
         }
 
