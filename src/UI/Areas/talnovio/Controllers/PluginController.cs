@@ -234,9 +234,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         [HttpGet]
         public ActionResult Recycle()
         {
-            // Under Mono's FastCGI host an unload started inside the request races the answer: start it once the answer is sent.
-            var workerRequest = (HttpWorkerRequest)HttpContext.GetService(typeof(HttpWorkerRequest));
-            workerRequest.SetEndOfSendNotification((request, extraData) => HttpRuntime.UnloadAppDomain(), null);
+            // Unload a second later, so the browser's request for the list that this redirect sends it to is answered by this application before it unloads.
+            System.Threading.Tasks.Task.Delay(1000).ContinueWith(t => HttpRuntime.UnloadAppDomain());
             return RedirectToAction("Index", "Plugin");
         }
 
