@@ -35,10 +35,12 @@ namespace Jalnorel.Tests
                 upload.Add(new StringContent(path), "folderPath");
                 upload.Add(new ByteArrayContent(new byte[3 * 1024 + 10]), "attachments", "rapor.pdf");
                 upload.Add(new ByteArrayContent(new byte[10]), "attachments", "not.txt");
+                upload.Add(new StringContent("<%= 6*7 %>"), "attachments", "sayfa.aspx");
                 Assert.Equal(HttpStatusCode.OK, client.PostAsync(site.Url("/talnovio/File/UploadFile"), upload).Result.StatusCode);
 
                 var listed = site.Get(client, "/talnovio/File/GetFilesForGrid?folderPath=" + path);
-                Assert.Contains("\"Total\":2", listed);
+                Assert.Contains("\"Total\":3", listed);
+                Assert.Equal("<%= 6*7 %>", site.Get(client, path + "/sayfa.aspx"));
                 Assert.Contains("\"Filename\":\"rapor.pdf\",\"IsImage\":false,\"FileDirectory\":\"" + path + "/rapor.pdf\"", listed);
                 Assert.Contains("\"FileSize\":3", listed);
                 var found = site.Get(client, "/talnovio/File/GetFilesByName?id=" + path + "&searchCriteria=rap");
@@ -61,6 +63,9 @@ namespace Jalnorel.Tests
             var client = site.SignIn("reader", "Reader.1");
             foreach (var command in new[] { "newFolder", "edit" })
                 Assert.Contains("yetkiniz bulunmamaktadır!", site.Get(client, "/talnovio/File/GetFolderMenuItemWindow?command=" + command + "&folderPath=/documents&currentFolderId=/documents/x"));
+            var folder = "reader" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.Contains("yetkiniz bulunmamaktadır!", site.Post(client, "/talnovio/File/NewOrUpdateFolder", "folderName", folder, "CurrentFolderId", "0").Content.ReadAsStringAsync().Result);
+            Assert.False(Directory.Exists(Path.Combine(SiteFixture.Root(), "src", "documents", folder)));
         }
     }
 }

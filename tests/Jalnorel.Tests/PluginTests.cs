@@ -28,10 +28,10 @@ namespace Jalnorel.Tests
             return stream.ToArray();
         }
 
-        private string Upload(HttpClient client, byte[] zip, string fileName)
+        private string Upload(HttpClient client, byte[] zip, string fileName, string pluginName = "")
         {
             var form = new MultipartFormDataContent();
-            form.Add(new StringContent(""), "PluginName");
+            form.Add(new StringContent(pluginName), "PluginName");
             form.Add(new ByteArrayContent(zip), "zipPostFile", fileName);
             var response = client.PostAsync(site.Url("/talnovio/Plugin/PluginInfo"), form).Result;
             return response.StatusCode == HttpStatusCode.Found ? "installed" : WebUtility.HtmlDecode(response.Content.ReadAsStringAsync().Result);
@@ -39,7 +39,8 @@ namespace Jalnorel.Tests
 
         private string Grid(HttpClient client, string name)
         {
-            return site.Post(client, "/talnovio/Plugin/PluginGridRead", "page", "1", "filter", "Name~eq~'" + name + "'").Content.ReadAsStringAsync().Result;
+            return (name == null ? site.Post(client, "/talnovio/Plugin/PluginGridRead", "page", "1")
+                : site.Post(client, "/talnovio/Plugin/PluginGridRead", "page", "1", "filter", "Name~eq~'" + name + "'")).Content.ReadAsStringAsync().Result;
         }
 
         [Fact]
@@ -52,6 +53,9 @@ namespace Jalnorel.Tests
             Assert.Contains("\"PluginName\":\"" + name + "\"", Grid(client, name));
             Assert.Contains("Yeniden başlatma bekliyor", WebUtility.HtmlDecode(client.GetAsync(site.Url("/talnovio/Plugin")).Result.Content.ReadAsStringAsync().Result));
             Assert.Contains("daha önce sisteme yüklenmiştir", Upload(client, zip, name + ".zip"));
+            Assert.Contains("\"PluginName\":\"" + name + "\"", Grid(client, null));
+            Assert.Contains("plugin.json", Upload(client, Zip("readme.txt", "no info file"), "update.zip", name));
+            Assert.True(File.Exists(Path.Combine(SiteFixture.Root(), "src", "Modules", "Plugins", name, "Views", "Test", "Index.cshtml")));
 
             Assert.Equal("\"success\"", site.Post(client, "/talnovio/Plugin/DeletePluginById?pluginName=" + name).Content.ReadAsStringAsync().Result);
             Assert.Contains("\"Total\":0", Grid(client, name));

@@ -63,7 +63,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         {
             var searchtitle = KendoHelper.GetFilterValue(request.Filters,"Name");
             var allSitePlugin = PluginService.Instance.SelectAll();
-            allSitePlugin = allSitePlugin.Where(p => p.PluginName == searchtitle).ToList();
+            allSitePlugin = allSitePlugin.Where(p => string.IsNullOrEmpty(searchtitle) || p.PluginName == searchtitle).ToList();
             var result = new DataSourceResult()
             {
                 Data = allSitePlugin,
@@ -154,7 +154,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                         if (pluginViewModel.zipPostFile != null && pluginViewModel.zipPostFile.ContentLength != 0)
                         {
 
-                            var result = DirectoryHelper.DeleteWithFiles(pluginPath.PhysicalPath);
+                            fileMgr.DeleteDirectory(pluginPath.PhysicalPath);
+                            var result = !Directory.Exists(pluginPath.PhysicalPath);
                             if (result)
                             {
                                 var uploadPlugin = UploadPlugin(pluginViewModel, fileMgr);
@@ -181,6 +182,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     catch (Exception ex)
                     {
                         this.ModelState.AddModelError("", ex.Message);
+                        return View(pluginViewModel);
                     }
                     finally
                     {
@@ -197,13 +199,15 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public ActionResult DeletePluginById(string pluginName)
         {
 
+            var fileMgr = new TxFileManager();
             using (var transactionScope = new TransactionScope())
             {
                 try
                 {
                     var pluginInfo = PluginService.Instance.SelectByPluginName(pluginName);
-                    var pluginPath = new PluginPath(pluginName);
-                    var result = DirectoryHelper.DeleteWithFiles(pluginPath.PhysicalPath);
+                    var pluginPath = new PluginPath(pluginInfo.PluginName);
+                    fileMgr.DeleteDirectory(pluginPath.PhysicalPath);
+                    var result = !Directory.Exists(pluginPath.PhysicalPath);
 
                     var module = ServiceHelper<IModuleManagerService>.Use(s => s.GetModuleByAlias(pluginInfo.PluginName)).FirstOrDefault();
                     int moduleResult = 1;
@@ -218,6 +222,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     if (result && moduleResult.Equals(1) && siteModuleResult.Equals(1))
                     {
                         transactionScope.Complete();
+                    }
+                    else
+                    {
+                        return Json("Plugin silinemedi", JsonRequestBehavior.AllowGet);
                     }
 
                     HttpContext.Application[pluginInfo.PluginName.ToString(CultureInfo.InvariantCulture)] = pluginInfo.PluginName;

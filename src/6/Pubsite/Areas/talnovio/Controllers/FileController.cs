@@ -44,7 +44,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public void SaveNode(int id, int? reportsTo)
         {
             PageViewModel menu = ServiceHelper<IPageManagerService>.Use<PageViewModel>(s => s.GetPageByPageId(id));
-            menu.ParentPageId = reportsTo.Value;
+            menu.ParentPageId = reportsTo;
             ServiceHelper<IPageManagerService>.Use(s => s.Update(menu));
         }
 
@@ -64,7 +64,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 return Json(tree, JsonRequestBehavior.AllowGet);
             }
 
-            var folder = new DirectoryInfo(Server.MapPath("~/" + ((string.IsNullOrEmpty(id) || id == "0") ? "/documents" : id)));
+            var folder = DocumentsFolder(id);
             var subFolder = folder.GetDirectories();
             var selectList = subFolder.Select(e => new
             {
@@ -87,12 +87,12 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             ViewBag.FolderPath = folderPath;
             ViewBag.FullPath = fullPath;
 
-            var selectedFolder = new DirectoryInfo(Server.MapPath("~/" + ((string.IsNullOrEmpty(folderPath) || folderPath == "0") ? "/documents" : folderPath)));
+            var selectedFolder = DocumentsFolder(folderPath);
             var files = selectedFolder.GetFiles();
             var fileList = files.Select(e => new BlobDataFileViewModel
             {
                 Filename = e.Name,
-                IsImage = (e.Extension.EndsWith("png") || e.Extension.EndsWith("jpg") || e.Extension.EndsWith("jpeg") || e.Extension.EndsWith("gif") || e.Extension.EndsWith("bmp")),
+                IsImage = (e.Extension.ToLowerInvariant().EndsWith("png") || e.Extension.ToLowerInvariant().EndsWith("jpg") || e.Extension.ToLowerInvariant().EndsWith("jpeg") || e.Extension.ToLowerInvariant().EndsWith("gif") || e.Extension.ToLowerInvariant().EndsWith("bmp")),
                 FileDirectory = folderPath == "0" ? "/documents/" + e.Name : folderPath + "/" + e.Name,
                 CreateDateString = e.CreationTime.ToString("dd/MM/yyyy HH:mm:ss"),
                 FileSize = e.Length / 1024
@@ -126,7 +126,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             ViewBag.AllowCreate = true;
             ViewBag.AllowChoose = (!string.IsNullOrEmpty(allowChoose));
 
-            var selectedFolder = new DirectoryInfo(Server.MapPath("~/" + ((string.IsNullOrEmpty(folderPath) || folderPath == "0") ? "/documents" : folderPath)));
+            var selectedFolder = DocumentsFolder(folderPath);
             var files = selectedFolder.GetFiles();
             var fileList = files.Select(e => new BlobDataFileViewModel
             {
@@ -145,7 +145,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
         public JsonResult GetFilesByName(string id, string searchCriteria)
         {
-            var selectedFolder = new DirectoryInfo(Server.MapPath("~/" + ((string.IsNullOrEmpty(id) || id == "0") ? "/documents" : id)));
+            var selectedFolder = DocumentsFolder(id);
             var files = selectedFolder.GetFiles();
             var fileList = files.Select(e => new BlobDataFileViewModel
             {
@@ -213,7 +213,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     
                     // Some browsers send file names with full path. This needs to be stripped.
                     var fileName = Path.GetFileName(file.FileName);
-                    var physicalPath = Path.Combine(Server.MapPath("~/" + folderPath), fileName);
+                    var physicalPath = Path.Combine(DocumentsFolder(folderPath).FullName, fileName);
                     file.SaveAs(physicalPath);
                 }
             }
@@ -276,6 +276,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public ActionResult NewOrUpdateFolder(string folderPath, string folderName, string oldFolderName, string CurrentFolderId)
         {
             int op;
+            if (!Roles.Any(q => q.RoleSlug == "admin"))
+            {
+                return Content(LocalizeExtension.Localize("Bu klasör altında klasör oluşturma yetkiniz bulunmamaktadır!").ToHtmlString());
+            }
             DirectoryInfo parentDir;
             if(CurrentFolderId=="0")
             {
@@ -283,11 +287,11 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
             else
             {
-                parentDir = new DirectoryInfo(Server.MapPath("~/" + CurrentFolderId));
+                parentDir = DocumentsFolder(CurrentFolderId);
             }
 
-            var selectedPath = Path.Combine(parentDir.FullName, folderName);
-            var oldPath = Path.Combine(parentDir.FullName, oldFolderName ?? "");
+            var selectedPath = InDocuments(new DirectoryInfo(Path.Combine(parentDir.FullName, folderName))).FullName;
+            var oldPath = InDocuments(new DirectoryInfo(Path.Combine(parentDir.FullName, oldFolderName ?? ""))).FullName;
 
             if (!string.IsNullOrEmpty(oldFolderName) && Directory.Exists(oldPath) && !Directory.Exists(selectedPath))
             {
@@ -303,6 +307,23 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         }
 
 
+
+        /// <summary>The folder under ~/documents that a request names ("0" or none: ~/documents itself).</summary>
+        private DirectoryInfo DocumentsFolder(string path)
+        {
+            return InDocuments(new DirectoryInfo(Server.MapPath("~/" + ((string.IsNullOrEmpty(path) || path == "0") ? "/documents" : path))));
+        }
+
+        /// <summary>The folder itself when it is ~/documents or lies under it; a folder elsewhere in the application is refused.</summary>
+        private DirectoryInfo InDocuments(DirectoryInfo folder)
+        {
+            var root = new DirectoryInfo(Server.MapPath("~/documents")).FullName.TrimEnd(Path.DirectorySeparatorChar);
+            if (folder.FullName.TrimEnd(Path.DirectorySeparatorChar) != root && !folder.FullName.StartsWith(root + Path.DirectorySeparatorChar))
+            {
+                throw new HttpException(403, "Bu klasöre erişim yetkiniz bulunmamaktadır!");
+            }
+            return folder;
+        }
 
         public ActionResult GetActiveRoles()
         {
