@@ -59,10 +59,10 @@ namespace Jalnorel.UI.App_Start
             object[] allRouteValues = RouteTable.Routes.OfType<Route>()
                 .Where(d => d.DataTokens != null && d.DataTokens.ContainsKey("area")).Select(r => r.DataTokens["area"])
                 .ToArray();
-            if (request.FilePath == "talnovio")
+            if (request.FilePath.ToLowerInvariant().StartsWith("/talnovio"))
             {
                 // check default mvc area
-                if (allRouteValues.ToList().Where(x => x.ToString().ToLower() == "talnovio") == null)
+                if (!allRouteValues.ToList().Any(x => x.ToString().ToLower() == "talnovio"))
                 {
                     AreaRegistration.RegisterAllAreas();
                 }

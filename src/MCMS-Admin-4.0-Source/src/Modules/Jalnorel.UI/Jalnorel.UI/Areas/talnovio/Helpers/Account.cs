@@ -401,7 +401,9 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                         {
 
                             // get result rule from user account entry property
-                            int flags = Convert.ToInt32(result.GetDirectoryEntry().Properties["userAccountControl"][0]);
+                            int flags;
+                            using (DirectoryEntry userEntry = result.GetDirectoryEntry())
+                                flags = Convert.ToInt32(userEntry.Properties["userAccountControl"][0]);
                             directoryEntry.Close();
 
                             returnString = GetUserAccountControlValue(ref returnString, flags);
@@ -409,8 +411,10 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                             {
                                 try
                                 {
-                                    DirectoryEntry dirEntri = GetDirectoryUser(UserName, Password);
-                                    string name = dirEntri.Name;
+                                    using (DirectoryEntry dirEntri = GetDirectoryUser(UserName, Password))
+                                    {
+                                        string name = dirEntri.Name;
+                                    }
                                 }
                                 catch (Exception)
                                 {
@@ -428,6 +432,10 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                 catch (Exception c)
                 {
                     MLogBinding(c.Message, "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref returnString, (int)LoginResult.Script), true));
+                }
+                finally
+                {
+                    directoryEntry.Close();
                 }
             }
             else
