@@ -51,6 +51,9 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     return s.InsertListItem(id, contentId, Guid.Parse(Request.Form["SiteLanguageId"]), fieldvalues, account.User, Request.Files);
                 });
 
+                if (getInsertResult == null)
+                    return new HttpUnauthorizedResult();
+
                 if (getInsertResult.ResultType == ResultType.Success)
                     return RedirectToAction("Edit", new RouteValueDictionary { { "id", id }, { "contentId", getInsertResult.ContentId }, { "siteLanguageId", siteLanguageId }, { "success", "1" } });
                 else

@@ -21,6 +21,7 @@ namespace JALNORELServiceLibrary
     {
         private static readonly Regex Parameter = new Regex(@"\$(\w+)\$");
         private static readonly Regex Name = new Regex(@"^[A-Za-z_]\w*(\.[A-Za-z_]\w*)?$");
+        private static readonly Regex ReadsRows = new Regex(@"^(\s|--[^\n]*|/\*.*?\*/)*(SELECT|WITH)\b", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly string[] Criteria = { "=", "<>", "!=", "<", ">", "<=", ">=", "LIKE" };
 
         private static string Checked(string name)
@@ -92,7 +93,7 @@ namespace JALNORELServiceLibrary
                     return "@p" + (values.Count - 1);
                 });
                 DataTable table;
-                if (result.Sql.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase))
+                if (ReadsRows.IsMatch(result.Sql))
                     table = Database.Table(result.Sql, values.ToArray());
                 else
                 {

@@ -95,7 +95,9 @@ namespace JALNORELServiceLibrary
                 var list = GetListById(column.ListId);
                 var saved = Database.Single<ListColumnViewModel>("SELECT * FROM ListColumn WHERE Id = @p0 AND ListId = @p1", column.Id, column.ListId);
                 var other = Database.Single<ListColumnViewModel>("SELECT * FROM ListColumn WHERE ListId = @p0 AND FieldName = @p1 COLLATE NOCASE", column.ListId, column.FieldName);
-                if (other != null && (column.RowState == "Added" || saved == null || other.Id != saved.Id))
+                if (other != null && (column.RowState == "Added" || saved == null || other.Id != saved.Id)
+                    || (column.RowState == "Added" || saved != null && !string.Equals(saved.FieldName, column.FieldName, StringComparison.OrdinalIgnoreCase))
+                    && Convert.ToInt32(Database.Scalar("SELECT COUNT(*) FROM pragma_table_info(@p0) WHERE name = @p1 COLLATE NOCASE", list.TableName, column.FieldName)) > 0)
                     throw new ArgumentException("Bu alan adı listede zaten var: " + column.FieldName);
                 if (column.RowState == "Added")
                 {

@@ -61,12 +61,17 @@ namespace Jalnorel.Tests
             var id = saved.Headers.Location.OriginalString.Split('/')[4];
             site.Post(client, "/talnovio/DataSource/ParameterRead", "dataSourceQuery", Uri.EscapeDataString(query), "refresh", "True", "datasourceId", id, "datasourceType", "0");
             Assert.Contains("\"Name\":\"slug\"", site.Post(client, "/talnovio/DataSource/EditInCellParameterRead", "id", id).Content.ReadAsStringAsync().Result);
+            site.Post(client, "/talnovio/DataSource/EditInCellParameterInsert?id=" + id, "models[0].Name", "slug", "models[0].DataTypeViewModel.DataType", "1", "models[0].ListViewModel.Id", "0");
+            Assert.Contains("Errors", site.Post(client, "/talnovio/DataSource/EditInCellParameterInsert?id=" + id, "models[0].Name", "slug2", "models[0].DataTypeViewModel.DataType", "1",
+                "models[0].ListViewModel.Id", "0", "models[1].Name", "", "models[1].DataTypeViewModel.DataType", "1", "models[1].ListViewModel.Id", "0").Content.ReadAsStringAsync().Result);
+            Assert.Equal("slug", Database.Scalar("SELECT group_concat(Name) FROM DataSourceParameter WHERE DataSourceId = @p0", int.Parse(id)));
             Assert.Contains("\"Action\":\"ERROR\"", site.Post(client, "/talnovio/DataSource/Index_Read", "page", "1").Content.ReadAsStringAsync().Result);
 
             var result = Run(client, query, "[{\"Name\":\"slug\",\"DefaultValue\":\"admin\"}]");
             Assert.Contains("\"Data\":[{\"Title\":\"Admin\",\"Slug\":\"admin\"}]", result);
             Assert.Contains("\"Sql\":\"SELECT Title, Slug FROM Role WHERE Slug = @p0\"", result);
 
+            Assert.Contains("\"Data\":[{\"Title\":\"Admin\"}]", Run(client, "-- yönetici\nWITH r AS (SELECT Title, Slug FROM Role) SELECT Title FROM r WHERE Slug = 'admin'", "[]"));
             var broken = Run(client, "SELECT Title FROM NoTable", "[]");
             Assert.Contains("\"ResultType\":false", broken);
             Assert.Contains("no such table: NoTable", broken);

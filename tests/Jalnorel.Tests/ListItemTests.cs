@@ -101,6 +101,7 @@ namespace Jalnorel.Tests
                 "filter", "Filter" + list.Item3 + "~eq~'Kon'~and~FilterMin" + list.Item2 + "~eq~datetime'2026-02-01'"));
             Assert.Contains("\"Total\":1", filtered);
             Assert.Contains("Konferans", filtered);
+            Assert.DoesNotContain("Konser", SiteFixture.Text(site.Post(client, read, "page", "1", "pageSize", "10", "filter", "Filter" + list.Item3 + "~eq~'Konser'~and~Filter" + list.Item3 + "~eq~'Sergi'")));
             var sorted = SiteFixture.Text(site.Post(client, read, "page", "2", "pageSize", "1", "sort", "Field_" + list.Item3 + "-asc"));
             Assert.Contains("\"Total\":3", sorted);
             Assert.Contains("Konser", sorted);

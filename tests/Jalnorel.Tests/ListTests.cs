@@ -46,8 +46,8 @@ namespace Jalnorel.Tests
             Assert.Contains("Başlık alanı boş geçilemez", page);
             Assert.Contains("Tablo adı alanı boş geçilemez", page);
             Assert.Contains("Liste Tipini Seçmeniz Gerekmektedir", page);
-            Assert.Contains("tablo adı olarak kullanmanıza izin verilmedi", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Content", "TableName", "Other", "Type", "1")));
-            CreateList(site, client, "Etiketler", "Tag");
+            Assert.Contains("tablo adı olarak kullanmanıza izin verilmedi", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Siparişler", "TableName", "Order", "Type", "1")));
+            CreateList(site, client, "Content", "Tag");
             Assert.Contains("Bu tablo adı zaten kullanılıyor", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "Etiket", "TableName", "tag", "Type", "1")));
             Assert.Contains("yalnızca harf, rakam ve _", SiteFixture.Text(site.Post(client, "/talnovio/List/ListInfo", "Id", "0", "Title", "X", "TableName", "x; DROP TABLE List", "Type", "1")));
             Assert.Contains("Field name alanı boş geçilemez", SiteFixture.Text(site.Post(client, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", "1", "Title", "T", "FieldName", "", "Type", "1")));
@@ -61,6 +61,11 @@ namespace Jalnorel.Tests
                 site.Post(client, "/talnovio/List/ListColumnInfo?listId=" + tagId);
             }
             Assert.Equal("Title", Database.Scalar("SELECT FieldName FROM ListColumn WHERE Id = @p0", titleId));
+            var fresh = site.SignIn();
+            fresh.GetAsync(site.Url("/talnovio/List/ListColumn_Read?ListId=" + tagId)).Wait();
+            site.Post(fresh, "/talnovio/List/ListColumnInfoDetailPost", "Id", "0", "ListId", tagId.ToString(), "Title", "Ekleyen", "FieldName", "CreatedBy", "Type", "1");
+            Assert.Contains("Bu alan adı listede zaten var: CreatedBy", SiteFixture.Text(site.Post(fresh, "/talnovio/List/ListColumnInfo?listId=" + tagId)));
+            Assert.Equal(0L, Database.Scalar("SELECT COUNT(*) FROM ListColumn WHERE ListId = @p0 AND FieldName = 'CreatedBy'", tagId));
         }
 
         [Fact]
@@ -82,7 +87,7 @@ namespace Jalnorel.Tests
             Assert.True(steps.IndexOf("\"Order\":0") < steps.IndexOf("Yayın onayı"));
 
             var columnId = Database.Scalar("SELECT Id FROM ListColumn WHERE ListId = @p0 AND FieldName = 'Title'", int.Parse(listId)).ToString();
-            site.Post(client, "/talnovio/List/EditingInline_Create", "Id", "0", "ListColumnId", columnId, "RelatedListId", relatedId);
+            Assert.Contains("\"RelatedListId\":" + relatedId, SiteFixture.Text(site.Post(client, "/talnovio/List/EditingInline_Create", "Id", "0", "ListColumnId", columnId, "RelatedListId", relatedId)));
             Assert.Contains("\"RelatedListTableName\":\"Section\"", SiteFixture.Text(site.Post(client, "/talnovio/List/EditingInline_Read", "listId", listId)));
         }
     }

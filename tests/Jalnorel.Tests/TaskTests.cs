@@ -47,6 +47,8 @@ namespace Jalnorel.Tests
             Assert.Contains("Toplantı duyurusu", forRole);
 
             client.GetAsync(site.Url("/talnovio/ListItem/TakeOver/" + listId + "?contentId=" + contentIds[0])).Wait();
+            Assert.Equal(after, Summary(client));
+            site.Post(client, "/talnovio/ListItem/TakeOver/" + listId + "?contentId=" + contentIds[0]);
             Assert.Equal(after[0] + 1, Summary(client)[0]);
             Assert.Contains("Tatil duyurusu", Read(client, "displayAll", "false"));
 

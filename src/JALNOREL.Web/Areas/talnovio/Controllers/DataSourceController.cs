@@ -144,6 +144,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         {
             if (viewModels != null && ModelState.IsValid)
             {
+                var savedParameters = ServiceHelper<IDataSourceManagerService>.Use(a => a.GetDataSourceParameterByDataSourceId(id));
                 try
                 {
                     ServiceHelper<IDataSourceManagerService>.Use(a => a.DeleteDataSourceParameter(id));
@@ -166,6 +167,9 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
                 catch (Exception ex)
                 {
+                    // the parameters saved before stand again
+                    ServiceHelper<IDataSourceManagerService>.Use(a => a.DeleteDataSourceParameter(id));
+                    savedParameters.ForEach(p => ServiceHelper<IDataSourceManagerService>.Use(a => a.InsertDataSourceParameter(p)));
                     ModelState.AddModelError("", "Unable to delete list permission. " + ex.Message);
                 }
 

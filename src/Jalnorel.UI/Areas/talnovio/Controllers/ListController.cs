@@ -89,7 +89,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 				"List","ListPermission","ListColumn","Content","User","Slug","RouteValue"
 						};
 
-            if (BannedTableName.IndexOf(model.Title) >= 0)
+            if (BannedTableName.IndexOf(model.TableName) >= 0)
             {
                 ModelState.AddModelError("", "Bu kelimeyi tablo adı olarak kullanmanıza izin verilmedi".Localize().ToHtmlString());
             }
@@ -262,12 +262,12 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 return PartialView("ListColumnInfoDetail", model);
             }
 
-            var columns = (List<ListColumnViewModel>)Session[ListColumnSessionKey + model.ListId];
+            var columns = (List<ListColumnViewModel>)Session[ListColumnSessionKey + model.ListId] ?? ServiceHelper<IListManagerService>.Use(s => s.GetListColumnsByListId(model.ListId));
 
 
             if (model.Id == 0)
             {
-                int id = columns.Max(q => q.Id) + 1;
+                int id = columns.Select(q => q.Id).DefaultIfEmpty().Max() + 1;
                 columns.Add(new ListColumnViewModel
                 {
                     Title = model.Title,
@@ -525,7 +525,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             listWorkflow.IsEdit = model.IsEdit;
             listWorkflow.Order = model.Order;
             listWorkflow.UpdateBy = UserId;
-            listWorkflow.UpdateDate = model.UpdateDate;
+            listWorkflow.UpdateDate = DateTime.Now;
 
             try
             {
@@ -533,8 +533,9 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     ? ServiceHelper<IWorkflowManagerService>.Use(s => s.InsertListWorkflow(listWorkflow))
                     : ServiceHelper<IWorkflowManagerService>.Use(s => s.UpdateListWorkflow(listWorkflow));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ModelState.AddModelError("", "Unable to save list workflow. " + ex.Message);
             }
 
             return Json(new[] { model }.ToDataSourceResult(request, ModelState), JsonRequestBehavior.AllowGet);
@@ -624,7 +625,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             {
                 try
                 {
-                    ServiceHelper<IListManagerService>.Use(s => s.InsertListRelation(model));
+                    model = ServiceHelper<IListManagerService>.Use(s => s.InsertListRelation(model));
                     RedirectToAction("ListRelation", "List");
 
                 }
@@ -634,7 +635,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
             }
 
-            return null;
+            return Json(new[] { model }.ToDataSourceResult(request, ModelState));
         }
         #endregion
 

@@ -51,8 +51,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
             if (btnAction == "Reddet")
             {
-                ServiceHelper<IListManagerService>.Use((s) => { return s.RejectListItem(id, contentId, UserId); });
-                return RedirectToAction("Edit", new RouteValueDictionary { { "id", id }, { "contentId", contentId }, { "siteLanguageId", siteLanguageId }, { "success", "1" } });
+                var rejectResult = ServiceHelper<IListManagerService>.Use((s) => { return s.RejectListItem(id, contentId, UserId); });
+                if (rejectResult.ResultType != ResultType.Success)
+                    NotificationAlert(rejectResult.Alerts);
+                return RedirectToAction("Edit", new RouteValueDictionary { { "id", id }, { "contentId", contentId }, { "siteLanguageId", siteLanguageId }, { "success", rejectResult.ResultType == ResultType.Success ? "1" : "0" } });
             }
 
             if (btnAction == "Kaydet" || btnAction == "Onayla")

@@ -213,6 +213,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             {
                 foreach (var descriptor in request.Sorts)
                 {
+                    if (sortBuilder.Length > 0)
+                        sortBuilder.Append(", ");
                     int columnId = int.Parse(descriptor.Member.Split(new char[] { '_' })[1]);
                     if (listRelation.Any(f => f.ListColumnId == columnId))
                     {
@@ -243,6 +245,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
             catch
             {
+                throw;
             }
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(id));
             ViewBag.ListName = list.Title;

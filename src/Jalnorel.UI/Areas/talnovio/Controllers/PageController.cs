@@ -178,7 +178,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
             }
 
-            return RedirectToAction("IndexDetail", new { id = pageViewModel.Id, isInserted = isInserted });
+            return Json(new { Status = false, Message = "Page kaydedilirken bir hata oluştu." });
         }
 
         [HttpPost]
@@ -206,6 +206,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         public ActionResult ItemCopy(int id)
         {
             var pageViewModel = ServiceHelper<IPageManagerService>.Use(s => s.GetPageByPageId(id));
+            if (pageViewModel == null)
+                return Json(new { Status = false, Message = "Page bulunmadı." });
 
             pageViewModel.Id = 0;
 
@@ -317,6 +319,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 
                 pageObject = ServiceHelper<IPageManagerService>.Use(s=> s.UpdatePagePlugin(pageObject));
             }
+            else
+            {
+                return HttpNotFound();
+            }
             
             pageObject.PluginProperties = new List<PagePluginPropertyViewModel>();
             foreach (var item in model.PluginProperties)
@@ -347,7 +353,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
             ModelState.Clear();
 
-            return Redirect(Request.UrlReferrer.AbsolutePath);
+            return Redirect(Request.UrlReferrer != null ? Request.UrlReferrer.AbsolutePath : Url.Action("Index"));
         }
 
 

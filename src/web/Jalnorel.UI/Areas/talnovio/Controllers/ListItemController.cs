@@ -80,6 +80,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             return Json(ur);
         }
 
+        [HttpPost]
         public ActionResult TakeOver(int id, Guid contentId)
         {
             ServiceHelper<ITaskManagerService>.Use(s => s.TakeOver(id, contentId, UserId, JALNOREL.Common.Models.Enumeration.TaskType.ListItem));
@@ -87,11 +88,14 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             return RedirectToAction("SiteLanguage", new RouteValueDictionary(){{"id",id},{"contentId",contentId},{"success","1"}});
         }
 
+        [HttpPost]
         public ActionResult Reject(int id, Guid contentId)
         {
             var ur = ServiceHelper<IListManagerService>.Use(s => s.RejectListItem(id, contentId, UserId));
+            if (ur.ResultType != ResultType.Success)
+                NotificationAlert(ur.Alerts);
 
-            return RedirectToAction("SiteLanguage", new RouteValueDictionary() { { "id", id }, { "contentId", contentId }, { "success", "1" } });
+            return RedirectToAction("SiteLanguage", new RouteValueDictionary() { { "id", id }, { "contentId", contentId }, { "success", ur.ResultType == ResultType.Success ? "1" : "0" } });
         }
 
         [ActionName("Versiyonlar")]
