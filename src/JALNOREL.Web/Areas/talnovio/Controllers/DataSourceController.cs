@@ -167,7 +167,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
                 catch (Exception ex)
                 {
-                    // the parameters saved before stand again
+                    // put the parameters back as they were before the delete
                     ServiceHelper<IDataSourceManagerService>.Use(a => a.DeleteDataSourceParameter(id));
                     savedParameters.ForEach(p => ServiceHelper<IDataSourceManagerService>.Use(a => a.InsertDataSourceParameter(p)));
                     ModelState.AddModelError("", "Unable to delete list permission. " + ex.Message);
