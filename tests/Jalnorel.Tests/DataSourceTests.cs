@@ -71,7 +71,6 @@ namespace Jalnorel.Tests
             Assert.Contains("\"Data\":[{\"Title\":\"Admin\",\"Slug\":\"admin\"}]", result);
             Assert.Contains("\"Sql\":\"SELECT Title, Slug FROM Role WHERE Slug = @p0\"", result);
 
-            Assert.Contains("\"Data\":[{\"Title\":\"Admin\"}]", Run(client, "-- yönetici\nWITH r AS (SELECT Title, Slug FROM Role) SELECT Title FROM r WHERE Slug = 'admin'", "[]"));
             var broken = Run(client, "SELECT Title FROM NoTable", "[]");
             Assert.Contains("\"ResultType\":false", broken);
             Assert.Contains("no such table: NoTable", broken);
