@@ -39,8 +39,8 @@ namespace Jalnorel.Tests
 
         private string Grid(HttpClient client, string name)
         {
-            return (name == null ? site.Post(client, "/talnovio/Plugin/PluginGridRead", "page", "1")
-                : site.Post(client, "/talnovio/Plugin/PluginGridRead", "page", "1", "filter", "Name~eq~'" + name + "'")).Content.ReadAsStringAsync().Result;
+            var fields = name == null ? new[] { "page", "1" } : new[] { "page", "1", "filter", "Name~eq~'" + name + "'" };
+            return site.Post(client, "/talnovio/Plugin/PluginGridRead", fields).Content.ReadAsStringAsync().Result;
         }
 
         [Fact]
