@@ -5,8 +5,7 @@ namespace JALNOREL.Common.Models.Enumeration
         NotInWorkflow = 0,
         InTaskUser = 1,
         Reject = 2,
-        LockedByOtherUser = 3,
-        TakenByOther = LockedByOtherUser
+        LockedByOtherUser = 3
     }
 
     public enum TaskType : byte

@@ -115,8 +115,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                 if (updResult.ResultType == ResultType.Success && !updResult.Alerts.Any())
                 {
-                    var list2 = GetListItemEditViewModel(id, contentId, siteLanguageId, "1");
-                    return View("Edit", list2);
+                    return View("Edit", GetListItemEditViewModel(id, contentId, siteLanguageId, "1"));
                 }
 
                 // Güncelleme işleminden sonra verileri tekrar çek
@@ -135,7 +134,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
             return View(model);
         }
-        private ListItemEditViewModel GetListItemEditViewModel(int id, Guid contentId, Guid siteLanguageId, string sucess = "0")
+        private ListItemEditViewModel GetListItemEditViewModel(int id, Guid contentId, Guid siteLanguageId, string success = "0")
         {
             var list = ServiceHelper<IListManagerService>.Use((s) => { return s.GetListById(id); });
             var listColumns = ServiceHelper<IListManagerService>.Use((s) => { return s.GetListColumnsByListId(id).ToList().Where(x => !x.IsHidden).ToList(); });
@@ -148,7 +147,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 SiteLanguageId = siteLanguageId,
                 ListColumns = listColumns,
                 ForeignKeys = listRelations,
-                Success = sucess,
+                Success = success,
                 ListItemTaskStatus = ServiceHelper<ITaskManagerService>.Use((s) => { return s.GetListItemTaskStatusByListIdContentIdUserId(list.Id, contentId, UserId); })
             };
             model.DetailPage = TalnovioObject.Query("Page").Where("ListId", list.Id).Where("IsParametrized", true).FirstOrDefault<PageViewModel>();

@@ -40,7 +40,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
 
 
-            if (model.ListItemTaskStatus == ListItemTaskStatus.TakenByOther)
+            if (model.ListItemTaskStatus == ListItemTaskStatus.LockedByOtherUser)
             {
                 ModelState.AddModelError("", "Bu içerikte devam eden bir çalışma var".Localize().ToHtmlString());
             }

@@ -100,14 +100,14 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 ForeignKeys = foreignKeys,
             };
 
-            var listPermisions = ServiceHelper<IListManagerService>.Use(s => s.GetListPermissionByListId(id));
+            var listPermissions = ServiceHelper<IListManagerService>.Use(s => s.GetListPermissionByListId(id));
             model.ListPermission = new ListPermissionModel()
             {
                 AllowRead = false,
                 AllowChange = false,
                 AllowDelete = false,
             };
-            foreach (var listPermission in listPermisions.Where(lp => Roles.Select(r => r.RoleId).Contains(lp.RoleId)))
+            foreach (var listPermission in listPermissions.Where(lp => Roles.Select(r => r.RoleId).Contains(lp.RoleId)))
             {
                 if (!model.ListPermission.AllowRead && listPermission.AllowRead)
                     model.ListPermission.AllowRead = true;

@@ -47,8 +47,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
             foreach (ListColumnViewModel column in columns)
             {
-                ListColumnViewModel column1 = column;
-                if (relations.Any(f => f.ListColumnId == column1.Id))
+                if (relations.Any(f => f.ListColumnId == column.Id))
                 {
                     returnModel.FieldValues.Add("Filter-" + column.Id, lastListItemVersion.Rows[0][column.FieldName].ToString());
                 }

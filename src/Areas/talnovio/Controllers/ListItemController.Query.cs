@@ -1,4 +1,5 @@
 using Kendo.Mvc.UI;
+using JALNOREL.Common.Models.Enumeration;
 using JALNOREL.Common.Models.ViewModels;
 using JALNOREL.talnovio.Controllers;
 using Mcms.Sdk;
@@ -185,7 +186,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                             case 21:
                                 query = query.Where(columnName, value);
                                 break;
-                            case 26:
+                            case (int)ListFieldType.File:
                                 if (value.ToString()== "1")
                                     query=query.WhereNotEqualTo(columnName,null);
                                 else if(value.ToString()=="0")                                
@@ -217,15 +218,13 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             switch (listColumn.Type)
             {
                 case 9:
-                    var dateTime = (DateTime)filter.Value;
-                    value = dateTime.ToString("yyyyMMdd");
+                    value = ((DateTime)filter.Value).ToString("yyyyMMdd");
                     break;
                 case 19:
                     value = ((double)filter.Value).ToString("F" + listColumn.DecimalDigitCount, CultureInfo.InvariantCulture);
                     break;
                 case 22:
-                    var dateTime2 = (DateTime)filter.Value;
-                    value = dateTime2.ToString("yyyyMMdd HH:mm:ss");
+                    value = ((DateTime)filter.Value).ToString("yyyyMMdd HH:mm:ss");
                     break;
                 case 23:
                     value = ((DateTime)filter.Value).ToString("HH:mm");

@@ -124,10 +124,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
                 else
                 {
-                    var descriptor2 = filterDescriptor as FilterDescriptor;
-                    if (descriptor2 != null && descriptor2.Member != null)
+                    var memberDescriptor = filterDescriptor as FilterDescriptor;
+                    if (memberDescriptor != null && memberDescriptor.Member != null)
                     {
-                        filters.Add(descriptor2.Member, descriptor2.Value);
+                        filters.Add(memberDescriptor.Member, memberDescriptor.Value);
                     }
                 }
             }
@@ -231,8 +231,8 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 }
             }
 
-            var defaultLanguage = SettingContext.Current.DefaultSiteLanguageId;
-            var dt = ServiceHelper<IListManagerService>.Use(s => s.GetListItemsByListIdFieldNames(list.Id, filters, sortBuilder.ToString(), (request.PageSize * (request.Page - 1)), (request.PageSize * request.Page), isLive, defaultLanguage));
+            var defaultSiteLanguageId = SettingContext.Current.DefaultSiteLanguageId;
+            var dt = ServiceHelper<IListManagerService>.Use(s => s.GetListItemsByListIdFieldNames(list.Id, filters, sortBuilder.ToString(), (request.PageSize * (request.Page - 1)), (request.PageSize * request.Page), isLive, defaultSiteLanguageId));
             return dt;
         }
 
