@@ -70,8 +70,8 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         /// <summary>
         /// Karma login modunda LDAP_Account yada Local_Account için Authentication yapılıyor
         /// </summary>
-        /// <param name="UserName">Kullanıcı Adý parametre olarak alýnýyor</param>
-        /// <param name="Password">Þifre parametre olarak alýnýyor</param>
+        /// <param name="UserName">Kullanıcı Adı parametre olarak alınıyor</param>
+        /// <param name="Password">Şifre parametre olarak alınıyor</param>
         private LoginResult LoginMixModeAuthentication(string UserName, string Password)
         {
             var result = LoginResult.UserDoesNotExist;
@@ -90,7 +90,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                     break;
             }
 
-            if (!(result == LoginResult.Success || result == LoginResult.Success) && HttpContext.Current.Session["Account"] != null)
+            if (result != LoginResult.Success && HttpContext.Current.Session["Account"] != null)
             {
                 ((AccountViewModel)HttpContext.Current.Session["Account"]).Status = false;
                 ((AccountViewModel)HttpContext.Current.Session["Account"]).Message = GetUserAccountControlResult(result, false);
@@ -101,16 +101,16 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         }
 
         /// <summary>
-        /// Karma authentication yada LDAP Authentication için Ldap Authentication yapılmaktadýr
+        /// Karma authentication yada LDAP Authentication için Ldap Authentication yapılmaktadır
         /// </summary>
-        /// <param name="_directoryEntry">Kullanýcý Adý ve þifre bilgisi parametre olarak alýnýyor</param>
-        private LoginResult LoginLDAPAuthentication(DirectoryEntry _directoryEntry, string userName = "UserName", string Password = "Password",string mode = "LDAP")
+        /// <param name="directoryEntry">Kullanıcı Adı ve şifre bilgisi parametre olarak alınıyor</param>
+        private LoginResult LoginLDAPAuthentication(DirectoryEntry directoryEntry, string userName = "UserName", string Password = "Password",string mode = "LDAP")
         {
     
             LoginResult result = LoginResult.UserDoesNotExist;
             bool isLDAPUser = GetAccountControlResult(userName) == LoginResult.LDAP_Account;
             if (isLDAPUser)
-                result = IsValidDirectoryUser(_directoryEntry, userName, Password);
+                result = IsValidDirectoryUser(directoryEntry, userName, Password);
 
 
             if (result == LoginResult.Local_Account)
@@ -136,15 +136,15 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         }
 
         /// <summary>
-        /// Local_Account Authentication iþlemleri yapýlýyor.
+        /// Local_Account Authentication işlemleri yapılıyor.
         /// </summary>
-        /// <param name="UserName">Kullanýcý Adý</param>
-        /// <param name="Password">Þifre</param>
+        /// <param name="UserName">Kullanıcı Adı</param>
+        /// <param name="Password">Şifre</param>
         private LoginResult LoginLocalAuthentication(string UserName, string Password,string mode  = "Local")
         {
             LoginResult result = LoginResult.AccountDisabled;
-            bool isLDAPUser = GetAccountControlResult(UserName) == LoginResult.Local_Account;
-            if (isLDAPUser)
+            bool isLocalUser = GetAccountControlResult(UserName) == LoginResult.Local_Account;
+            if (isLocalUser)
             {
                 var accountByMcms = ServiceHelper<IUserManagerService>.Use(s => s.LogOn(UserName, FormsAuthentication.HashPasswordForStoringInConfigFile(Password, "md5")));
                 result = GetLoginLocalAccount(accountByMcms);
@@ -172,7 +172,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         /// <summary>
         /// Mixmode veya LDAP_Account için gerekli kontrol
         /// </summary>
-        /// <param name="userName">Kullanýcý Adý veya Eposta</param>
+        /// <param name="userName">Kullanıcı Adı veya Eposta</param>
         private LoginResult GetAccountControlResult(string userName)
         {
 
@@ -197,7 +197,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         }
 
         /// <summary>
-        /// Kullanýcý Hesabýnýn Authentication Kontrolüne Yardýmcý Enumerator bilgisini üretiyor.
+        /// Kullanıcı Hesabının Authentication Kontrolüne Yardımcı Enumerator bilgisini üretiyor.
         /// </summary>
 
         private LoginResult GetUserAccountControlValue(ref LoginResult result, int iUserAccountControl)
@@ -287,12 +287,12 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
             return result;
         }
 
-        private string GetUserAccountControlResult(LoginResult iUserAccountControl, bool isLog)
+        private string GetUserAccountControlResult(LoginResult loginResult, bool isLog)
         {
             // Used for language acess accountViewModel.Message
             string returnString = string.Empty;
 
-            switch (iUserAccountControl)
+            switch (loginResult)
             {
 
                 case LoginResult.LDAP_Account:
@@ -382,7 +382,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
 
         private LoginResult IsValidDirectoryUser(DirectoryEntry directoryEntry, string UserName, string Password)
         {
-            LoginResult returnString = LoginResult.AccountDisabled;
+            LoginResult loginResult = LoginResult.AccountDisabled;
             if (directoryEntry != null)
             {
                 try
@@ -406,32 +406,32 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
                                 flags = Convert.ToInt32(userEntry.Properties["userAccountControl"][0]);
                             directoryEntry.Close();
 
-                            returnString = GetUserAccountControlValue(ref returnString, flags);
-                            if (returnString == LoginResult.Local_Account)
+                            loginResult = GetUserAccountControlValue(ref loginResult, flags);
+                            if (loginResult == LoginResult.Local_Account)
                             {
                                 try
                                 {
-                                    using (DirectoryEntry dirEntri = GetDirectoryUser(UserName, Password))
+                                    using (DirectoryEntry userDirectoryEntry = GetDirectoryUser(UserName, Password))
                                     {
-                                        string name = dirEntri.Name;
+                                        string name = userDirectoryEntry.Name;
                                     }
                                 }
                                 catch (Exception)
                                 {
-                                    returnString = LoginResult.UserDoesNotExist;
+                                    loginResult = LoginResult.UserDoesNotExist;
                                 }
                             }
                         }
                         else
                         {
-                            returnString = LoginResult.UserDoesNotExist;
+                            loginResult = LoginResult.UserDoesNotExist;
                         }
                     }
 
                 }
-                catch (Exception c)
+                catch (Exception ex)
                 {
-                    MLogBinding(c.Message, "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref returnString, (int)LoginResult.Script), true));
+                    MLogBinding(ex.Message, "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref loginResult, (int)LoginResult.Script), true));
                 }
                 finally
                 {
@@ -440,9 +440,9 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
             }
             else
             {
-                returnString = LoginResult.UserDoesNotExist;
+                loginResult = LoginResult.UserDoesNotExist;
             }
-            return returnString;
+            return loginResult;
         }
 
         private static string EscapeLdapFilterValue(string value)
@@ -469,7 +469,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
         /// <summary>
         /// LDAP Setting 
         /// </summary>
-        /// <returns>LDAP Kullanýcýsý varsa DirectoryEntry tipine cast edilip return ediliyor</returns>
+        /// <returns>LDAP Kullanıcısı varsa DirectoryEntry tipine cast edilip return ediliyor</returns>
         private DirectoryEntry GetDirectoryUser()
         {
             DirectoryEntry directoryEntry = null;
@@ -488,7 +488,7 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
             return directoryEntry;
         }
 
-        /// <returns> Kullanýcý adý ve parola ile DirectoryEntry bilgisi return ediliyor.</returns>
+        /// <returns> Kullanıcı adı ve parola ile DirectoryEntry bilgisi return ediliyor.</returns>
         private DirectoryEntry GetDirectoryUser(string UserName, string Password)
         {
 
@@ -519,9 +519,9 @@ namespace Jalnorel.UI.Areas.talnovio.Helpers
             }
             catch (Exception)
             {
-                LoginResult tmpReturnString = LoginResult.LDAPServerDoesNotExist;
+                LoginResult loginResult = LoginResult.LDAPServerDoesNotExist;
 
-                MLogBinding("LDAP Server does not exist!", "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref tmpReturnString, (int)tmpReturnString), true));
+                MLogBinding("LDAP Server does not exist!", "LDAP", UserName, "LDAP account", GetUserAccountControlResult(GetUserAccountControlValue(ref loginResult, (int)loginResult), true));
                 return null;
             }
         }
