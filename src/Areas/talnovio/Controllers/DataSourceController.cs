@@ -50,34 +50,34 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             settings.Converters.Add(new StringConverter());
             foreach (var result in resultList)
             {
-                JSonObject o = null;
+                JSonObject query = null;
                 try
                 {
-                    o = JsonConvert.DeserializeObject<JSonObject>(result.Query, settings);
+                    query = JsonConvert.DeserializeObject<JSonObject>(result.Query, settings);
                 }
                 catch (Exception)
                 {
                 }
-                    if (listName != null && o != null)
+                    if (listName != null && query != null)
                     {
-                        if (o.Lists.Any(i => i.Name.ToLower() == listName.ToLower()))
+                        if (query.Lists.Any(i => i.Name.ToLower() == listName.ToLower()))
                         {
-                            result.Action = o.Action.ToString();
-                            result.ListNames = o.Lists.Aggregate(string.Empty, (current, list) => current + (list.Name + ", "));
+                            result.Action = query.Action.ToString();
+                            result.ListNames = query.Lists.Aggregate(string.Empty, (current, list) => current + (list.Name + ", "));
                             resultModelList.Add(result);
                         }
                     }
                     else
                     {
-                        if (o==null)
+                        if (query==null)
                         {
                             result.Action = "ERROR";
                             result.ListNames = "ERROR";
                         }
                         else
                         {
-                            result.Action = o.Action.ToString();
-                            result.ListNames = o.Lists.Aggregate(string.Empty, (current, list) => current + (list.Name + ", "));                            
+                            result.Action = query.Action.ToString();
+                            result.ListNames = query.Lists.Aggregate(string.Empty, (current, list) => current + (list.Name + ", "));                            
                         }
                         resultModelList.Add(result);
                     }
@@ -85,7 +85,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                 
             }
 
-            var dsResult = GetPagginDataSourceResult(request, resultModelList);
+            var dsResult = GetPagingDataSourceResult(request, resultModelList);
             return Json(dsResult, JsonRequestBehavior.AllowGet);
         }
 
@@ -122,18 +122,17 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             {
                 foreach (var viewModel in viewModels)
                 {
-                    var copyModel = viewModel;
                     if (viewModel.ListViewModel.Id != 0)
                     {
                         viewModel.LookupListId = viewModel.ListViewModel.Id;
                     }
-                    copyModel.DataType = viewModel.DataTypeViewModel.DataType;
-                    if (copyModel.DataType==50)
+                    viewModel.DataType = viewModel.DataTypeViewModel.DataType;
+                    if (viewModel.DataType==50)
                     {
-                        copyModel.LookupListId = null;
+                        viewModel.LookupListId = null;
                     }
-                    ServiceHelper<IDataSourceManagerService>.Use(a => a.UpdateDataSourceParameter(copyModel));
-                    Session["DataSource" + copyModel.DataSourceId] = null;
+                    ServiceHelper<IDataSourceManagerService>.Use(a => a.UpdateDataSourceParameter(viewModel));
+                    Session["DataSource" + viewModel.DataSourceId] = null;
                 }
             }
             return Json(viewModels.ToDataSourceResult(request, ModelState));
@@ -152,15 +151,14 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     {
                         viewModel.DataSourceId = id;
 
-                        var copyModel = viewModel;
                         if (viewModel.ListViewModel.Id != 0)
                         {
                             viewModel.LookupListId = viewModel.ListViewModel.Id;
                         }
-                        copyModel.DataType = viewModel.DataTypeViewModel.DataType;
+                        viewModel.DataType = viewModel.DataTypeViewModel.DataType;
 
-                        ServiceHelper<IDataSourceManagerService>.Use(a => a.InsertDataSourceParameter (copyModel));
-                        Session["DataSource" + copyModel.DataSourceId] = null;
+                        ServiceHelper<IDataSourceManagerService>.Use(a => a.InsertDataSourceParameter (viewModel));
+                        Session["DataSource" + viewModel.DataSourceId] = null;
 
                     }
 
@@ -240,7 +238,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             return Json("OK");
         }
 
-        private static DataSourceResult GetPagginDataSourceResult(DataSourceRequest request, List<DataSourceViewModel> modelList)
+        private static DataSourceResult GetPagingDataSourceResult(DataSourceRequest request, List<DataSourceViewModel> modelList)
         {
             var dsResult = modelList.ToList().ToDataSourceResult(request);
             return dsResult;
@@ -345,41 +343,41 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             {
                 Session[string.Concat("DataSourceExecute", datasourceId)] = dataSourceResult;
             }
-            var d = new ResultObject();
+            var resultObject = new ResultObject();
             if (dataSourceResult.ResultCode.ToInt() == ResultCode.Succeeded.ToInt())
             {
                 DataTable result = dataSourceResult.Results.First();
-                d.Data = result;
-                d.Message = dataSourceResult.ResultMessage;
-                d.ResultType = true;
-                d.ColumnCount = result.Columns.Count;
-                d.RowCount = result.Rows.Count;
-                d.Sql = dataSourceResult.Sql;
-                d.GeneratedCsharpCode = GeneratedSdkCode(collection, result, dataSsourceKey);
+                resultObject.Data = result;
+                resultObject.Message = dataSourceResult.ResultMessage;
+                resultObject.ResultType = true;
+                resultObject.ColumnCount = result.Columns.Count;
+                resultObject.RowCount = result.Rows.Count;
+                resultObject.Sql = dataSourceResult.Sql;
+                resultObject.GeneratedCsharpCode = GeneratedSdkCode(collection, result, dataSsourceKey);
             }
             else
             {
-                d.Data = new DataTable();
-                d.Message = dataSourceResult.ResultMessage;
-                d.ResultType = false;
-                d.Sql = dataSourceResult.Sql;
+                resultObject.Data = new DataTable();
+                resultObject.Message = dataSourceResult.ResultMessage;
+                resultObject.ResultType = false;
+                resultObject.Sql = dataSourceResult.Sql;
             }
-            return new JsonResult { Data = JsonConvert.SerializeObject(d),ContentType = "application/json",ContentEncoding = Encoding.UTF8, JsonRequestBehavior = JsonRequestBehavior.AllowGet, MaxJsonLength = int.MaxValue  };
+            return new JsonResult { Data = JsonConvert.SerializeObject(resultObject),ContentType = "application/json",ContentEncoding = Encoding.UTF8, JsonRequestBehavior = JsonRequestBehavior.AllowGet, MaxJsonLength = int.MaxValue  };
         }
 
 
         public string GeneratedSdkCode(NameValueCollection parametersCollection, DataTable dataTable,string guid)
         {
 
-            string sk = "var result = DataSourceService.GetDataSourceResultDataTable(\"" + guid + "\", nameValueCollection);";
+            string serviceCall = "var result = DataSourceService.GetDataSourceResultDataTable(\"" + guid + "\", nameValueCollection);";
             var csharpCodeBuilder = new StringBuilder();
             csharpCodeBuilder.AppendLine("public class ViewModel");
             csharpCodeBuilder.AppendLine("{");
             foreach (DataColumn dc in dataTable.Columns)
             {
-                string s = "    public " + dc.DataType.ToString().Replace("System.", "") + " " + dc.ColumnName + " { get; set; }";
-                s += Environment.NewLine;
-                csharpCodeBuilder.AppendLine(s);
+                string property = "    public " + dc.DataType.ToString().Replace("System.", "") + " " + dc.ColumnName + " { get; set; }";
+                property += Environment.NewLine;
+                csharpCodeBuilder.AppendLine(property);
             }
             csharpCodeBuilder.Append("}");
             csharpCodeBuilder.AppendLine();
@@ -387,12 +385,12 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             csharpCodeBuilder.AppendLine();
             csharpCodeBuilder.AppendLine("var viewModel = new ViewModel();");
             csharpCodeBuilder.AppendLine("var nameValueCollection = new NameValueCollection();");
-            foreach (string d in parametersCollection)
+            foreach (string parameterName in parametersCollection)
             {
-                csharpCodeBuilder.AppendLine("nameValueCollection.Add(\"" + d + "\",\"Value\");");
+                csharpCodeBuilder.AppendLine("nameValueCollection.Add(\"" + parameterName + "\",\"Value\");");
             }
 
-            csharpCodeBuilder.AppendLine(sk);
+            csharpCodeBuilder.AppendLine(serviceCall);
             return csharpCodeBuilder.ToString();
         }
 
@@ -402,7 +400,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             switch (type)
             {
                 case "insert":
-                    result = GenerataInsertDataSource(listId);
+                    result = GenerateInsertDataSource(listId);
                     break;
                 case "update":
                     result = GenerateUpdateDataSource(listId);
@@ -421,10 +419,10 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             return result;
         }
 
-        private int GenerataInsertDataSource(int listId)
+        private int GenerateInsertDataSource(int listId)
         {
 
-            int getDataSource;
+            int dataSourceId;
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(listId));
             var listColumns = ServiceHelper<IListManagerService>.Use(s => s.GetListColumnsByListId(listId));
 
@@ -476,17 +474,17 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                     ServiceHelper<IDataSourceManagerService>.Use(s => s.InsertDataSourceParameter(parameter));
                 }
-                getDataSource = resultDataSource.Id;
+                dataSourceId = resultDataSource.Id;
                 scope.Complete();
             }
 
-            return getDataSource;
+            return dataSourceId;
         }
 
         private int GenerateUpdateDataSource(int listId)
         {
 
-            int getDataSource;
+            int dataSourceId;
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(listId));
             var listColumns = ServiceHelper<IListManagerService>.Use(s => s.GetListColumnsByListId(listId));
 
@@ -557,17 +555,17 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                     ServiceHelper<IDataSourceManagerService>.Use(s => s.InsertDataSourceParameter(parameterDataSource));
                 }
-                getDataSource = resultDataSource.Id;
+                dataSourceId = resultDataSource.Id;
                 scope.Complete();
             }
 
-            return getDataSource;
+            return dataSourceId;
         }
 
         private int GenerateDeleteDataSource(int listId)
         {
 
-            int getDataSource;
+            int dataSourceId;
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(listId));
             var jsondataSource =
                 new DeleteObject { Action = "Delete" };
@@ -622,18 +620,18 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                     ServiceHelper<IDataSourceManagerService>.Use(s => s.InsertDataSourceParameter(parameterDataSource));
                 }
-                getDataSource = resultDataSource.Id;
+                dataSourceId = resultDataSource.Id;
                 scope.Complete();
             }
 
-            return getDataSource;
+            return dataSourceId;
         }
 
 
         private int GenerateSelectDataSource(int listId)
         {
 
-            int getDataSource;
+            int dataSourceId;
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(listId));
             var listColumns = ServiceHelper<IListManagerService>.Use(s => s.GetListColumnsByListId(listId));
 
@@ -697,17 +695,17 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                     ServiceHelper<IDataSourceManagerService>.Use(s => s.InsertDataSourceParameter(parameterDataSource));
                 }
-                getDataSource = resultDataSource.Id;
+                dataSourceId = resultDataSource.Id;
                 scope.Complete();
             }
 
-            return getDataSource;
+            return dataSourceId;
         }
 
         private int GenerateSelectWithoutFilterDataSource(int listId)
         {
 
-            int getDataSource;
+            int dataSourceId;
             var list = ServiceHelper<IListManagerService>.Use(s => s.GetListById(listId));
             var listColumns = ServiceHelper<IListManagerService>.Use(s => s.GetListColumnsByListId(listId));
 
@@ -744,11 +742,11 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     Title = "Select " + list.Title
                 };
                 var resultDataSource = ServiceHelper<IDataSourceManagerService>.Use(s => s.InsertDataSource(datasource));
-                getDataSource = resultDataSource.Id;
+                dataSourceId = resultDataSource.Id;
                 scope.Complete();
             }
 
-            return getDataSource;
+            return dataSourceId;
         }
 
         public ActionResult StoreProdures([DataSourceRequest] DataSourceRequest request)
