@@ -34,11 +34,7 @@ namespace Jalnorel.UI.App_Start
 
         public override void Application_Start(object sender, EventArgs e)
         {
-            HttpContext context = HttpContext.Current;
-            var appState = context.Application;
-
             ControllerBuilder.Current.SetControllerFactory(new UIControllerFactory());
-            var asd = AppDomain.CurrentDomain;
             ViewEngines.Engines.Clear();
             ViewEngines.Engines.Insert(0, new PluginRazorViewEngine());
             ViewEngines.Engines.Insert(1, new CustomRazorViewEngine());
@@ -76,8 +72,7 @@ namespace Jalnorel.UI.App_Start
                 }
             }
             var app = (HttpApplication)sender;
-            HttpContext asd = app.Context;
-            FirstRequestInitialization.Initialize(asd);
+            FirstRequestInitialization.Initialize(app.Context);
             if (IsStaticRequest(request)) return;
             HttpApplicationState appState = context.Application;
              
@@ -214,11 +209,11 @@ namespace Jalnorel.UI.App_Start
             string url = request.Url.AbsolutePath;
             if (!url.Contains(".")) return false;
             if (request == null || string.IsNullOrEmpty(SettingContext.Current.RequestPatterns)) return false;
-            string[] requestPatterms = SettingContext.Current.RequestPatterns.Split(';');
-            if (requestPatterms == null || requestPatterms.Length == 0) return false;
-            foreach (string requestPatterm in requestPatterms)
+            string[] requestPatterns = SettingContext.Current.RequestPatterns.Split(';');
+            if (requestPatterns == null || requestPatterns.Length == 0) return false;
+            foreach (string requestPattern in requestPatterns)
             {
-                if (url.Contains(requestPatterm)) return false;
+                if (url.Contains(requestPattern)) return false;
             }
             return true;
         }

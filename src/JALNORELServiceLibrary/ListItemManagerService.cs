@@ -326,8 +326,8 @@ namespace JALNORELServiceLibrary
 
         public int? GetListItemCountByListId(int listId, Dictionary<string, object> filters, int isLive, string language)
         {
-            var language2 = Database.Single<SiteLanguageViewModel>("SELECT ContentId FROM SiteLanguage WHERE Slug = @p0", language);
-            var result = ItemQuery(listId, filters, isLive).Where("SiteLanguageId", language2 == null ? Guid.Empty : language2.ContentId).Limit(0).ToResult();
+            var siteLanguage = Database.Single<SiteLanguageViewModel>("SELECT ContentId FROM SiteLanguage WHERE Slug = @p0", language);
+            var result = ItemQuery(listId, filters, isLive).Where("SiteLanguageId", siteLanguage == null ? Guid.Empty : siteLanguage.ContentId).Limit(0).ToResult();
             return result.ResultCode == ResultCode.Success ? (int?)Convert.ToInt32(result.OutParameters["TotalRow"]) : null;
         }
 

@@ -9,10 +9,10 @@ namespace JALNOREL.talnovio.Helpers
         {
             var output = new MemoryStream();
 
-            var stateStram = new DeflateStream(output, CompressionMode.Compress);
+            var stateStream = new DeflateStream(output, CompressionMode.Compress);
 
-            stateStram.Write(data, 0, data.Length);
-            stateStram.Close();
+            stateStream.Write(data, 0, data.Length);
+            stateStream.Close();
 
             return output.ToArray();
         }
@@ -23,19 +23,19 @@ namespace JALNOREL.talnovio.Helpers
             input.Write(data, 0, data.Length);
             input.Position = 0;
 
-            var stateStram = new DeflateStream(input, CompressionMode.Decompress);
+            var stateStream = new DeflateStream(input, CompressionMode.Decompress);
 
             var output = new MemoryStream();
             var buff = new byte[1024];
 
             while (true)
             {
-                int read = stateStram.Read(buff, 0, buff.Length);
+                int read = stateStream.Read(buff, 0, buff.Length);
                 if (read <= 0)
                     break;
                 output.Write(buff, 0, read);
             }
-            stateStram.Close();
+            stateStream.Close();
             return output.ToArray();
         }
     }

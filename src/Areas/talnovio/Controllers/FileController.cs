@@ -158,9 +158,9 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             return Json(fileList, JsonRequestBehavior.AllowGet);
         }
 
-        private bool IsImage(ref Stream stream, out MemoryStream thumbailImage)
+        private bool IsImage(ref Stream stream, out MemoryStream thumbnailImage)
         {
-            thumbailImage = new MemoryStream();
+            thumbnailImage = new MemoryStream();
             try
             {
                 stream.Seek(0, SeekOrigin.Begin);
@@ -185,7 +185,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     var img = new Bitmap(width, height);
                     Graphics.FromImage(img).DrawImage(image, 0, 0, width, height);
                     var copy = new Bitmap(img);
-                    copy.Save(thumbailImage, image.RawFormat);
+                    copy.Save(thumbnailImage, image.RawFormat);
                     return true;
                 }
                 return false; //File is not an image or unrecognized type !

@@ -9,7 +9,6 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
     {
         public ActionResult Index()
         {
-            var check = Request.IsAuthenticated;
             return View();
         }
     }

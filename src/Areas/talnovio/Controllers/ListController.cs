@@ -391,10 +391,6 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     model.AllowRead = model.AllowChange = true;
                 }
 
-                model.RoleId = model.RoleId;
-                model.AllowChange = model.AllowChange;
-                model.AllowDelete = model.AllowDelete;
-                model.AllowRead = model.AllowRead;
                 model.CreateBy = UserId;
                 model.CreateDate = DateTime.Now;
                 model.UpdateBy = UserId;

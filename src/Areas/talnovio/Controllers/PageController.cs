@@ -63,15 +63,15 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             if (nullableId == 0)
                 nullableId = null;
 
-            var list2 = ServiceHelper<IPageManagerService>.Use(s => s.GetChildPages(siteLanguageId, nullableId, UserId));
+            var pages = ServiceHelper<IPageManagerService>.Use(s => s.GetChildPages(siteLanguageId, nullableId, UserId));
 
-            foreach (var item in list2)
+            foreach (var item in pages)
             {
                 item.ParentPageId = item.ParentPageId ?? 0;
                 item.Title = item.Title + "</span><span class='tree-detail-text'>" + item.FullPath;
             }
 
-            JsonResult jsonResult = Json(list2, JsonRequestBehavior.AllowGet);
+            JsonResult jsonResult = Json(pages, JsonRequestBehavior.AllowGet);
             jsonResult.MaxJsonLength = int.MaxValue;
 
             return jsonResult;
@@ -164,8 +164,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
             else
             {
-                var tmpModel = pageViewModel;
-                pageViewModel = ServiceHelper<IPageManagerService>.Use(s => s.Insert(tmpModel));
+                pageViewModel = ServiceHelper<IPageManagerService>.Use(s => s.Insert(pageViewModel));
 
                 isInserted = true;
             }
@@ -332,20 +331,20 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
                 if (item.Id != 0)
                 {
-                    var pop = ServiceHelper<IPageManagerService>.Use(s => s.GetPagePluginPropertyById(item.Id));
-                    pop.Value = item.StringValue;
+                    var pluginProperty = ServiceHelper<IPageManagerService>.Use(s => s.GetPagePluginPropertyById(item.Id));
+                    pluginProperty.Value = item.StringValue;
 
-                    pop = ServiceHelper<IPageManagerService>.Use(s => s.UpdatePagePluginProperty(pop));
+                    pluginProperty = ServiceHelper<IPageManagerService>.Use(s => s.UpdatePagePluginProperty(pluginProperty));
                 }
                 else
                 {
-                    var pop = new PagePluginPropertyViewModel();
-                    pop.PagePluginId = model.Id;
-                    pop.Key = item.Key;
-                    pop.Value = item.StringValue;
+                    var pluginProperty = new PagePluginPropertyViewModel();
+                    pluginProperty.PagePluginId = model.Id;
+                    pluginProperty.Key = item.Key;
+                    pluginProperty.Value = item.StringValue;
 
 
-                    pop = ServiceHelper<IPageManagerService>.Use(s => s.InsertPagePluginProperty(pop));
+                    pluginProperty = ServiceHelper<IPageManagerService>.Use(s => s.InsertPagePluginProperty(pluginProperty));
                 }
 
                 pageObject.PluginProperties.Add(item);

@@ -25,7 +25,6 @@ using Jalnorel.UI.Framework.Services;
 
 namespace Jalnorel.UI.Areas.talnovio.Controllers
 {
-    using System.Globalization;
     using System.Transactions;
 
     using Jalnorel.UI.Framework.Helper;
@@ -50,7 +49,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             var pluginList = PluginService.Instance.SelectAll();
             foreach (var plugin in pluginList)
             {
-                if (HttpContext.Application[plugin.PluginName.ToString(CultureInfo.InvariantCulture)] != null)
+                if (HttpContext.Application[plugin.PluginName] != null)
                     plugin.IsRecycle = true;
                 else
                     plugin.IsRecycle = false;
@@ -107,7 +106,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     {
                         try
                         {
-                            var result = UploadPlugin(pluginViewModel, fileMgr) as OperationResult;
+                            var result = UploadPlugin(pluginViewModel, fileMgr);
                             if (result.ResultType == ResultType.Failed)
                             {
                                 ModelState.AddModelError("", result.Text);
@@ -190,7 +189,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                     }
                 }
 
-                HttpContext.Application[pluginViewModel.PluginName.ToString(CultureInfo.InvariantCulture)] = pluginViewModel.PluginName;
+                HttpContext.Application[pluginViewModel.PluginName] = pluginViewModel.PluginName;
                 return RedirectToAction("Index");
             }
             return View(pluginViewModel);
@@ -228,7 +227,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
                         return Json("Plugin silinemedi", JsonRequestBehavior.AllowGet);
                     }
 
-                    HttpContext.Application[pluginInfo.PluginName.ToString(CultureInfo.InvariantCulture)] = pluginInfo.PluginName;
+                    HttpContext.Application[pluginInfo.PluginName] = pluginInfo.PluginName;
                 }
                 catch (Exception ex)
                 {
