@@ -28,7 +28,7 @@ namespace JALNOREL.Common.Helper
             { "application/zip", new byte[] { 0x50, 0x4B, 0x03, 0x04 } }
         };
 
-        public static string FindMimeFormByteArray(byte[] data)
+        public static string FindMimeFromByteArray(byte[] data)
         {
             foreach (var signature in Signatures)
             {

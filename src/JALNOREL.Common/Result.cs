@@ -12,8 +12,7 @@ namespace JALNOREL.Common.Result
     public enum ResultCode
     {
         Failed = 0,
-        Success = 1,
-        Succeeded = Success
+        Success = 1
     }
 
     public class Alert

@@ -102,7 +102,7 @@ namespace JALNORELServiceLibrary
                     table.Rows.Add(Database.Execute(result.Sql, values.ToArray()));
                 }
                 result.Results = new List<DataTable> { table };
-                result.ResultCode = ResultCode.Succeeded;
+                result.ResultCode = ResultCode.Success;
                 result.ResultMessage = "İşlem başarılı";
             }
             catch (Exception ex)

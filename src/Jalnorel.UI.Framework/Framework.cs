@@ -42,7 +42,7 @@ namespace Jalnorel.UI.Framework.Initialize
     {
         /// <summary>
         /// Points |DataDirectory| at App_Data and creates the database when its file is missing. Every request is routed,
-        /// since the application's root holds source folders named like its routes (talnovio, UI, web).
+        /// also one whose path names a folder of the application's root.
         /// </summary>
         public static void Execute()
         {

@@ -339,12 +339,12 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
             }
             var dataSourceResult = ServiceHelper<IDataSourceManagerService>.Use(a => a.GetDataSourceResult(dataSource, collection));
 
-            if (dataSourceResult.ResultCode == ResultCode.Succeeded)
+            if (dataSourceResult.ResultCode == ResultCode.Success)
             {
                 Session[string.Concat("DataSourceExecute", datasourceId)] = dataSourceResult;
             }
             var resultObject = new ResultObject();
-            if (dataSourceResult.ResultCode.ToInt() == ResultCode.Succeeded.ToInt())
+            if (dataSourceResult.ResultCode == ResultCode.Success)
             {
                 DataTable result = dataSourceResult.Results.First();
                 resultObject.Data = result;

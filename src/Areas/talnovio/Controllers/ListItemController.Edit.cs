@@ -183,7 +183,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
         {
             ViewBag.ListId = id;
             var data = ServiceHelper<IListManagerService>.Use((s) => { return s.GetListItemFile(id, listItemVersionId, listItemColumnId); });
-            var mimeType = FileHelper.FindMimeFormByteArray(data);
+            var mimeType = FileHelper.FindMimeFromByteArray(data);
             return File(data, mimeType);
         }
 
