@@ -32,7 +32,7 @@ namespace Jalnorel.UI.Areas.talnovio.Controllers
 
             ViewBag.Users = ServiceHelper<IUserManagerService>.Use(s => s.GetAllUsers()).Select(p => new SelectListItem() { Text = p.Slug, Value = p.Id.ToString() }).ToList();
             ViewBag.Languages =ServiceHelper<ISiteManagerService>.Use(s=>s.GetActiveSiteLanguages()).Select(p => new SelectListItem() { Text = p.Title, Value = p.Id.ToString(CultureInfo.InvariantCulture)}).ToList();
-            ViewBag.LogoPictureAddress = storageOptions;
+            ViewBag.StorageOptions = storageOptions;
 
             return View(setting);
 
